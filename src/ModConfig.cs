@@ -14,6 +14,7 @@ namespace SimpleHQ
         internal static ConfigEntry<bool> PrivateLobbiesOnly { get; private set; }
         internal static ConfigEntry<bool> AutoDeposit { get; private set; }
         internal static ConfigEntry<bool> AllSuits { get; private set; }
+        internal static ConfigEntry<bool> ArenaSaves { get; private set; }
 
         internal static void Init(ConfigFile file)
         {
@@ -26,6 +27,7 @@ namespace SimpleHQ
             ClearChatOnLaunch = file.Bind("Tournament", "ClearChatOnLaunch", true, "Wipe the chat for everyone when the lever is pulled on a tournament run, so the setup talk is not sitting over a scored landing. /clear does it at any time.");
             AllSuits = file.Bind("Tournament", "AllSuits", false, "Put every suit on the rack whenever a tournament kit is applied, even if the kit doesn't ask for it (a kit can also ask: \"suits\" in the builder). The added suits are taken back when the tournament ends and are never written to the save.");
             ShowBankOnTerminal = file.Bind("Bank", "ShowBankOnTerminal", true, "Show the bank's value beside the credits at the top right of the terminal.");
+            ArenaSaves = file.Bind("General", "ArenaSaves", true, "Treat a save marked as a PVP arena as one: the crew bank and tournament mode stay out of it.");
             PrivateLobbiesOnly = file.Bind("Bank", "PrivateLobbiesOnly", true, "The bank only works while the lobby is not public. Banked scrap is kept, just locked, while public.");
         }
 

@@ -63,7 +63,7 @@ namespace SimpleHQ.Core
                 if (TournamentInfo.Active)
                     ChatUtil.Send(
                         "Shotguns start with the safety OFF this time (not everyone has SimpleHQ 0.4.14): pick them up and press Q.",
-                        critical: true);
+                        broadcast: true);
             }
             CoroutineRunner.Instance.StartCoroutine(SendAfterSpawn(guns));
         }

@@ -75,7 +75,7 @@ internal static class CruiserService
                     told = true;
                     ChatUtil.Send("The cruiser is being removed (" + why + "): " +
                         string.Join(", ", here.Select(r => r.playerUsername)) +
-                        ", get out of it and into the ship.", console: true);
+                        ", get out of it and into the ship.", broadcast: true);
                 }
                 yield return new WaitForSecondsRealtime(CheckEvery);
                 // A newer Remove, a tournament-end wait or a reset has bumped _gen, so this pass

@@ -180,7 +180,7 @@ namespace SimpleHQ.Features
                 ChatUtil.Send(placed.Count == 1
                     ? placed[0] + " is on the ship for this tournament (it goes back when it ends)."
                     : $"{placed.Count} decorations are on the ship for this tournament (they go back when it ends).",
-                    whisper: true);
+                    broadcast: true);
         }
 
         // Run when the tournament ends. Waits until the ship's in orbit, then goes decoration by
@@ -248,7 +248,7 @@ namespace SimpleHQ.Features
                     }
                     Plugin.Logger.LogInfo($"[DecorService] took back {removed.Count} decoration(s) ({why}): " +
                                           string.Join(", ", removed.Select(i => sor.unlockablesList.unlockables[i].unlockableName)));
-                    ChatUtil.Send($"The tournament's decorations are off the ship ({removed.Count}).", whisper: true);
+                    ChatUtil.Send($"The tournament's decorations are off the ship ({removed.Count}).", broadcast: true);
                 }
                 // With nothing blocked the revert is done. Otherwise it warns once and then
                 // retries every 5s until the generation changes.
@@ -260,7 +260,7 @@ namespace SimpleHQ.Features
                     // Only the first three blocked decorations are named, so with 5 blocked the
                     // chat line lists 3.
                     ChatUtil.Send($"Take the items off " + string.Join(", ", blocked.Take(3)) +
-                                  " so the tournament's decorations can go back.", whisper: true);
+                                  " so the tournament's decorations can go back.", broadcast: true);
                 }
                 yield return new WaitForSecondsRealtime(5f);
                 if (gen != _gen) yield break;

@@ -148,17 +148,17 @@ namespace SimpleHQ.Features
             {
                 var l = _series[0];
                 ChatUtil.Send($"Final: \"{l.name}\" ${l.total} over {l.days} day(s), " +
-                              $"time {l.time}.", chat: true);
+                              $"time {l.time}.", broadcast: true);
             }
             else
             {
                 ChatUtil.Send($"SERIES OVER: {_series.Count} run(s), " +
-                              $"${_series.Sum(l => l.total)} in total.", chat: true);
+                              $"${_series.Sum(l => l.total)} in total.", broadcast: true);
                 for (int i = 0; i < _series.Count; i++)
                 {
                     var l = _series[i];
                     ChatUtil.Send($"  {i + 1}. \"{l.name}\" ${l.total} " +
-                                  $"({l.days} day(s), {l.time}) - {l.note}", chat: true);
+                                  $"({l.days} day(s), {l.time}) - {l.note}", broadcast: true);
                 }
             }
             Plugin.Logger.LogInfo($"[Tournament] series: {_series.Count} leg(s), " +
@@ -175,7 +175,7 @@ namespace SimpleHQ.Features
             // counted.
             _endedMidDay = true;
             ChatUtil.Send((string.IsNullOrEmpty(who) ? "A player" : who) + " died: the run is over. " +
-                          "Results when the ship is back in orbit.", chat: true);
+                          "Results when the ship is back in orbit.", broadcast: true);
             // Publishing at once lets clients see the run has ended before the ship reaches orbit.
             TournamentNet.Publish();   // cards/results/reset: everyone moves on
         }
@@ -270,7 +270,7 @@ namespace SimpleHQ.Features
                 {
                     if (_kit.hardcore) End("the crew was wiped out (hardcore)");
                     ChatUtil.Send($"{label}: the crew was wiped out. That day's scrap is lost" +
-                                  (_kit.hardcore ? "." : $"; the run total stays ${RunTotal}."), chat: true);
+                                  (_kit.hardcore ? "." : $"; the run total stays ${RunTotal}."), broadcast: true);
                     if (_kit.Circuit)
                     {
                         // When the run has not ended, a wiped circuit day clears everything
@@ -326,7 +326,7 @@ namespace SimpleHQ.Features
                     if (_kit.Circuit) _dayResults.Add((_kit.DayName(DaysDone), _kit.days[DaysDone].moon, value, count, false));
 
                     ChatUtil.Send($"{label} over: {count} scrap brought back, ${value}. " +
-                                  $"Run total: ${RunTotal}.{keptNote}", chat: true);
+                                  $"Run total: ${RunTotal}.{keptNote}", broadcast: true);
                 }
                 // This runs for wiped days too, so a wipe still uses up one of the kit's days and
                 // moves the quota cycle forward.
@@ -363,7 +363,7 @@ namespace SimpleHQ.Features
                     if (QuotaBanked >= q)
                     {
                         QuotasMet++;
-                        ChatUtil.Send($"Quota {QuotaIndex + 1} met: ${QuotaBanked} of ${q}.", chat: true);
+                        ChatUtil.Send($"Quota {QuotaIndex + 1} met: ${QuotaBanked} of ${q}.", broadcast: true);
                         // QuotaIndex is zero-based. With QuotaCount = 3, meeting index 2 ends the
                         // run. Below that, the index moves only on OnDayPassed.
                         if (QuotaIndex + 1 >= _kit.QuotaCount) End($"all {_kit.QuotaCount} quota(s) met");
@@ -426,7 +426,7 @@ namespace SimpleHQ.Features
                     // QuotaIndex has already moved on, so this shows the 1-based number of the
                     // quota just met. For example, index 0 becomes 1, and the message reads "Quota
                     // 1 met".
-                    ChatUtil.Send($"Quota {QuotaIndex} met.", chat: true);
+                    ChatUtil.Send($"Quota {QuotaIndex} met.", broadcast: true);
                     if (QuotaIndex >= _kit.QuotaCount) End($"all {_kit.QuotaCount} quota(s) met");
                     else TournamentApply.AfterVanillaQuota(_kit, QuotaIndex);
                 }
@@ -436,17 +436,17 @@ namespace SimpleHQ.Features
                 if (Over)
                 {
                     PostResults();
-                    TournamentApply.GoToCompany(unload: true);   // next /load starts fresh
+                    TournamentApply.GoToCompany(lockLever: true);   // next /load starts fresh
                 }
                 else if (_nextIsCompanyDay)
                 {
                     _nextIsCompanyDay = false;
                     OnCompanyDay = true;
-                    TournamentApply.GoToCompany(unload: false);
+                    TournamentApply.GoToCompany(lockLever: false);
                     int brought = WithdrawRunBank();
                     TimeOfDay td = TimeOfDay.Instance;
                     ChatUtil.Send($"Company day: sell to meet quota {QuotaIndex + 1} (${td?.profitQuota ?? 0}). " +
-                                  $"Your banked scrap is back on the ship ({brought} item(s)).", chat: true);
+                                  $"Your banked scrap is back on the ship ({brought} item(s)).", broadcast: true);
                 }
                 else if (_kit.Circuit && DaysDone < _kit.days.Length)
                 {
@@ -457,10 +457,10 @@ namespace SimpleHQ.Features
                     TournamentApply.TryParseWeather(d.weather, out int wx);
                     string day = _kit.DayName(DaysDone);
                     ChatUtil.Send($"Day {DaysDone + 1} of {_kit.DaysNeeded}: {day}. Routing to {d.moon} " +
-                                  $"({TournamentApply.WeatherName(wx)} weather).", chat: true);
+                                  $"({TournamentApply.WeatherName(wx)} weather).", broadcast: true);
                     // The kit line goes out after the routing line, so the crew reads where they
                     // are going before what they carry.
-                    ChatUtil.Send(CircuitKitLine(DaysDone), chat: true);
+                    ChatUtil.Send(CircuitKitLine(DaysDone), broadcast: true);
                     TournamentBanner.Show("TOURNAMENT: " + _kit.name.ToUpperInvariant(), $"DAY {DaysDone + 1}",
                                           day.ToUpperInvariant() + " - " + d.moon.ToUpperInvariant());
                 }
@@ -470,7 +470,7 @@ namespace SimpleHQ.Features
                     TournamentApply.ApplyDay(d, -1);
                     TournamentApply.TryParseWeather(d.weather, out int wx);
                     ChatUtil.Send($"Day {DaysDone + 1} of {_kit.DaysNeeded}: routing to {d.moon} " +
-                                  $"({TournamentApply.WeatherName(wx)} weather).", chat: true);
+                                  $"({TournamentApply.WeatherName(wx)} weather).", broadcast: true);
                 }
                 // Every branch publishes, including the one where the run is over, so clients see
                 // the run's end and the new day.
@@ -485,7 +485,7 @@ namespace SimpleHQ.Features
             if (!IsHost() || !Running || Over) return;
             End($"quota {QuotaIndex + 1} missed, the crew was fired");
             PostResults();
-            TournamentApply.GoToCompany(unload: true);
+            TournamentApply.GoToCompany(lockLever: true);
             TournamentNet.Publish();
         }
 
@@ -520,7 +520,7 @@ namespace SimpleHQ.Features
             string quotaLine = _kit.HasQuotas
                 ? $" Quotas met: {QuotasMet} of {_kit.QuotaCount}."
                 : "";
-            ChatUtil.Send($"TOURNAMENT OVER: \"{_kit.name}\" ({_kit.FormatName}). {Cap(_overReason)}.", chat: true);
+            ChatUtil.Send($"TOURNAMENT OVER: \"{_kit.name}\" ({_kit.FormatName}). {Cap(_overReason)}.", broadcast: true);
             string runLine = _series.Count > 0
                 ? $" Series so far: ${SeriesTotal} over {_series.Count + 1} run(s)." : "";
             if (_kit.Circuit)
@@ -529,7 +529,7 @@ namespace SimpleHQ.Features
                 {
                     var r = _dayResults[i];
                     ChatUtil.Send($"  Day {i + 1} {r.day} ({r.moon}): " +
-                        (r.wiped ? "wiped out, $0" : $"${r.total} ({r.scrap} scrap)"), chat: true);
+                        (r.wiped ? "wiped out, $0" : $"${r.total} ({r.scrap} scrap)"), broadcast: true);
                 }
                 // Days that were never settled are named, not silently absent.
                 int played = _dayResults.Count;
@@ -537,19 +537,19 @@ namespace SimpleHQ.Features
                 // it has no entry in _dayResults.
                 if (played < _kit.DaysNeeded && _endedMidDay)
                 {
-                    ChatUtil.Send($"  Day {played + 1} {_kit.DayName(played)}: the run ended during it, didn't count.", chat: true);
+                    ChatUtil.Send($"  Day {played + 1} {_kit.DayName(played)}: the run ended during it, didn't count.", broadcast: true);
                     played++;
                 }
                 if (played < _kit.DaysNeeded)
                     ChatUtil.Send(played + 1 == _kit.DaysNeeded
                         ? $"  Day {played + 1} {_kit.DayName(played)}: not played."
-                        : $"  Days {played + 1}-{_kit.DaysNeeded}: not played.", chat: true);
+                        : $"  Days {played + 1}-{_kit.DaysNeeded}: not played.", broadcast: true);
             }
             if (_kit.HasQuotas && (_keptScored > 0 || _keptLost > 0))
                 ChatUtil.Send($"Weapons kept: {_keptScored}, ${_keptScoredValue} (in the total)" +
-                    (_keptLost > 0 ? $"; {_keptLost} lost before the end didn't count." : "."), chat: true);
+                    (_keptLost > 0 ? $"; {_keptLost} lost before the end didn't count." : "."), broadcast: true);
             ChatUtil.Send($"Scrap brought back: ${RunTotal} over {DaysDone} day(s).{quotaLine} Time: {Elapsed()}." + runLine +
-                          " The host can load the next code, or end it with /tournament end.", chat: true);
+                          " The host can load the next code, or end it with /tournament end.", broadcast: true);
         }
 
         // Kept weapons still aboard score their scrap value into the run total.
@@ -622,7 +622,7 @@ namespace SimpleHQ.Features
         {
             // Only hardcore quota kits show the payment line in chat.
             if (_kit.hardcore && _kit.HasQuotas && TimeOfDay.Instance != null)
-                ChatUtil.Send($"Quota {QuotaIndex + 1}: ${QuotaBanked} of ${TimeOfDay.Instance.profitQuota} banked.", chat: true);
+                ChatUtil.Send($"Quota {QuotaIndex + 1}: ${QuotaBanked} of ${TimeOfDay.Instance.profitQuota} banked.", broadcast: true);
         }
 
         // ---------- the run's own bank ----------
@@ -646,7 +646,7 @@ namespace SimpleHQ.Features
             var onCards = _runBank.Where(e => BankStore.Items.Contains(e)).ToList();
             if (onCards.Count == 0) return 0;
             var spawned = new List<NetworkObject>();
-            var withdrawn = ItemSpawner.SpawnOnShip(onCards, spawned: spawned);
+            var withdrawn = ItemSpawner.SpawnOnShip(onCards, null, spawnedObjects: spawned);
             // Only what actually spawned is struck from the store and the run bank. Anything that
             // failed to spawn stays banked.
             BankStore.Remove(withdrawn);

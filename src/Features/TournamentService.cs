@@ -95,8 +95,8 @@ namespace SimpleHQ.Features
                 // Reset moves _proposalId on and orphans this timer.
                 int id = ++_proposalId;
                 Plugin.Logger.LogInfo("[Tournament] mode proposed.");
-                ChatUtil.Send("Tournament mode proposed. Everyone type /agree within " + ((int)(AgreeWindowSeconds / 60f)) + " minutes. Every player needs SimpleHQ.", reply: true);
-                ChatUtil.Send("Then the lobby locks, mod commands switch off, and the ship waits at the Company for the tournament code. The code clears everything off the ship: use a spare save.", reply: true);
+                ChatUtil.Send("Tournament mode proposed. Everyone type /agree within " + ((int)(AgreeWindowSeconds / 60f)) + " minutes. Every player needs SimpleHQ.", broadcast: true);
+                ChatUtil.Send("Then the lobby locks, mod commands switch off, and the ship waits at the Company for the tournament code. The code clears everything off the ship: use a spare save.", broadcast: true);
                 Core.CoroutineRunner.Instance.StartCoroutine(ExpireProposal(id));
             }
             catch (Exception e)
@@ -150,7 +150,7 @@ namespace SimpleHQ.Features
                 if (mismatch != null)
                 {
                     ChatUtil.Send("\"" + kit.name + "\" " + mismatch + "; this lobby has " + players + ". " +
-                                  "Tournament mode stays on; get the right crew and enter the code again.", reply: true);
+                                  "Tournament mode stays on; get the right crew and enter the code again.", broadcast: true);
                     Plugin.Logger.LogInfo("[Tournament] load refused: kit " + mismatch + ", lobby has " + players + ".");
                     return;
                 }
@@ -172,21 +172,21 @@ namespace SimpleHQ.Features
                 TournamentBanner.Show("TOURNAMENT: " + kit.name.ToUpperInvariant(),
                     kit.OneOff ? "1 DAY" : kit.Circuit ? kit.DaysNeeded + " DAYS" : "$" + TournamentApply.FirstQuota(kit),
                     kit.FormatName.ToUpperInvariant());
-                ChatUtil.Send("Tournament kit loaded: " + Describe(kit) + ".", reply: true);
+                ChatUtil.Send("Tournament kit loaded: " + Describe(kit) + ".", broadcast: true);
                 if (kit.Circuit)
                 {
                     ChatUtil.Send("A circuit: " + kit.DaysNeeded + " one-off days back to back, each with its own kit. Every day's scrap " +
                                   "is banked onto the run total; the day's gear goes when it ends. " +
-                                  (kit.hardcore ? "Hardcore: a wipe ends the run." : "A wipe only loses that day."), reply: true);
+                                  (kit.hardcore ? "Hardcore: a wipe ends the run." : "A wipe only loses that day."), broadcast: true);
                     // Circuit kits take day 0's moon from days[0]; this assumes the decoder never
                     // returns a kit with no days.
                     ChatUtil.Send("Day 1 of " + kit.DaysNeeded + ": " + kit.DayName(0) + ". Routing to " + kit.days[0].moon + ". " +
-                                  "Pull the lever when you're ready to land. Good luck.", reply: true);
-                    ChatUtil.Send(TournamentRun.CircuitKitLine(0), reply: true);
+                                  "Pull the lever when you're ready to land. Good luck.", broadcast: true);
+                    ChatUtil.Send(TournamentRun.CircuitKitLine(0), broadcast: true);
                 }
                 else
                 {
-                    ChatUtil.Send("Day 1 of " + kit.DaysNeeded + ": routing to " + kit.days[0].moon + ". Pull the lever when you're ready to land. Good luck.", reply: true);
+                    ChatUtil.Send("Day 1 of " + kit.DaysNeeded + ": routing to " + kit.days[0].moon + ". Pull the lever when you're ready to land. Good luck.", broadcast: true);
                 }
                 Plugin.Logger.LogInfo("[Tournament] kit '" + kit.name + "' from code: format=" + kit.format + " hardcore=" + kit.hardcore + " " +
                     "players=" + kit.players + " days=" + string.Join(" | ", kit.days.Select(d => d.moon + "/" + d.seed + "/" + d.weather).ToArray()) + " " +
@@ -216,7 +216,7 @@ namespace SimpleHQ.Features
             ulong clientId = requester != null ? requester.actualClientId : NetworkManager.Singleton.LocalClientId;
             if (!Core.TournamentNet.HasSimpleHQ(clientId))
             {
-                ChatUtil.Send((who ?? "Host") + " needs SimpleHQ installed to play tournament mode (it sets the kit's weather on every player). Install it and rejoin.", reply: true);
+                ChatUtil.Send((who ?? "Host") + " needs SimpleHQ installed to play tournament mode (it sets the kit's weather on every player). Install it and rejoin.", broadcast: true);
                 return;
             }
             // HashSet.Add returns false on a repeat, so a second /agree is reported and does not
@@ -226,7 +226,7 @@ namespace SimpleHQ.Features
                 ChatUtil.Send((who ?? "Host") + " already agreed. " + AgreedLine());
                 return;
             }
-            ChatUtil.Send((who ?? "Host") + " agreed. " + AgreedLine(), reply: true);
+            ChatUtil.Send((who ?? "Host") + " agreed. " + AgreedLine(), broadcast: true);
             TryActivate();
         }
 
@@ -252,7 +252,7 @@ namespace SimpleHQ.Features
             // The lobby is only reopened before the game has started; a session already under way
             // stays closed.
             if (gnm != null && !gnm.gameHasStarted) gnm.SetLobbyJoinable(true);
-            ChatUtil.Send("Tournament mode OFF" + (was != null ? " (" + was + ")" : "") + ". Mod commands are back.", reply: true);
+            ChatUtil.Send("Tournament mode OFF" + (was != null ? " (" + was + ")" : "") + ". Mod commands are back.", broadcast: true);
             Plugin.Logger.LogInfo("[Tournament] ended.");
         }
 
@@ -284,7 +284,7 @@ namespace SimpleHQ.Features
             _proposalId++;
             if (!InOrbit())
             {
-                ChatUtil.Send("Everyone agreed, but the ship has left orbit. The host starts it again in orbit.", reply: true);
+                ChatUtil.Send("Everyone agreed, but the ship has left orbit. The host starts it again in orbit.", broadcast: true);
                 return;
             }
             // No kit loaded yet. Tournament mode is on: lock the lobby, head to the Company to
@@ -298,7 +298,7 @@ namespace SimpleHQ.Features
             try { TournamentApply.Stage(); }
             catch (Exception e) { Plugin.Logger.LogError("[Tournament] staging failed: " + e); }
             Core.TournamentNet.Publish();
-            ChatUtil.Send("Tournament mode ON. Lobby locked, mod commands off. Heading to the Company to wait for the tournament code.", reply: true);
+            ChatUtil.Send("Tournament mode ON. Lobby locked, mod commands off. Heading to the Company to wait for the tournament code.", broadcast: true);
             Plugin.Logger.LogInfo("[Tournament] ACTIVE, staging at the Company.");
         }
 
@@ -310,7 +310,7 @@ namespace SimpleHQ.Features
             if (id != _proposalId || !_proposed) yield break; // already activated, cancelled, or superseded
             _proposed = false;
             _agreed.Clear();
-            ChatUtil.Send("Tournament mode wasn't agreed by everyone in time. The host can start it again.", reply: true);
+            ChatUtil.Send("Tournament mode wasn't agreed by everyone in time. The host can start it again.", broadcast: true);
         }
 
         private static List<ulong> ConnectedClientIds()

@@ -1,5 +1,6 @@
 using GameNetcodeStuff;
 using HarmonyLib;
+using SimpleHQ.Core;
 using System;
 using Unity.Netcode;
 using UnityEngine;

@@ -233,8 +233,8 @@ namespace SimpleHQ.Patches
         }
 
         // The code typer, the kit builder and the kit editor take longer lines.
-        private static bool BuilderActive => KitBuilder.Current != KitBuilder.Step.Idle && KitBuilder.Current != KitBuilder.Step.Done;
-        private static bool EditorActive => KitEditor.Current != KitEditor.Step.Idle;
+        private static bool BuilderActive => KitBuilder.Current != KitBuilder.Step.Off && KitBuilder.Current != KitBuilder.Step.Done;
+        private static bool EditorActive => KitEditor.Current != KitEditor.Step.Off;
 
         /// <summary>
         /// Drops dashes, spaces and other separators, so the count shown matches what the code is
