@@ -50,6 +50,7 @@ public static class StubWorld
 
         Net = new GameObject("NetworkManager").AddComponent<NetworkManager>();
         NetworkManager.Singleton = Net;
+        Net.ConnectedClientsIds.Add(NetworkManager.ServerClientId);
         Game = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
         Game.currentSaveFileName = saveName;
         Game.disableSteam = false;
