@@ -59,7 +59,7 @@ internal static class Program
             case "term":
                 Console.WriteLine("[terminal]" + StubWorld.Type(rest).TrimEnd());
                 StubWorld.Wait(StubEngine.FrameSeconds);
-                Console.WriteLine("[terminal top right] " + StubWorld.Terminal.topRightText.text);
+                Console.WriteLine("[terminal top right] " + Plain(StubWorld.Terminal.topRightText.text));
                 break;
             case "join": Console.WriteLine(StubWorld.Join(rest) is string why ? "join refused: " + why : rest + " joined."); break;
             case "leave": Console.WriteLine(StubWorld.Leave(rest) ? rest + " left." : "no such player."); break;
