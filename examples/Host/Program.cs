@@ -66,7 +66,7 @@ internal static class Program
             case "spawn": Spawn(rest.Split(' ', StringSplitOptions.RemoveEmptyEntries)); break;
             case "ship":
                 foreach (var g in StubWorld.Items())
-                    Console.WriteLine($"  #{g.NetworkObjectId} {g.itemProperties.itemName} ${g.scrapValue} ({StubWorld.Where(g)})" +
+                    Console.WriteLine($"  #{g.NetworkObjectId} {g.itemProperties.itemName} ${g.scrapValue} ({StubWorld.Where(g)}, {StubWorld.FromDoor(g):0.0} m from the door)" +
                                       (g is ShotgunItem gun ? $" shells {gun.shellsLoaded}, safety {(gun.safetyOn ? "on" : "off")}" : ""));
                 Console.WriteLine($"  credits ${StubWorld.Terminal.groupCredits}; {Moon()}; day {StubWorld.Round.gameStats.daysSpent}; " +
                                   (StubWorld.Round.inShipPhase ? "in orbit" : StubWorld.Round.shipHasLanded ? "landed" : "landing"));
@@ -140,5 +140,5 @@ internal static class Program
         }
     }
 
-    private static string Plain(string text) => Regex.Replace(text ?? "", "</?(color|size|b|i)[^>]*>", "");
+    private static string Plain(string text) => Regex.Replace(text ?? "", "</?(color|size|b|i)\\b[^>]*>", "");
 }

@@ -22,6 +22,8 @@ namespace SimpleHQ.Tests
             if (!keepData || Data == null) Data = Path.Combine(Path.GetTempPath(), "simplehq-tests", Guid.NewGuid().ToString("N"));
             StubWorld.Build(Data, save);
             StubWorld.ListPlugin("local.simplehq", "SimpleHQ", "0.4.20");
+            // The whitelist bridge looks for the SimpleSell assembly once per process: load it first.
+            SimpleSell.WhitelistInfo.Ids.Clear();
             if (!_loaded)
             {
                 _loaded = true;

@@ -436,6 +436,14 @@ public static class StubWorld
         return g.isInShipRoom || g.isInElevator ? "ship" : "outside";
     }
 
+    /// <summary>How far an item lies from the ship's door, across the floor (metres).</summary>
+    public static float FromDoor(GrabbableObject g)
+    {
+        var d = g.transform.position - Round.shipDoorNode.position;
+        d.y = 0f;
+        return d.magnitude;
+    }
+
     public static List<GrabbableObject> Items() =>
         UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None).OrderBy(g => g.NetworkObjectId).ToList();
 
