@@ -70,9 +70,12 @@ internal static class Program
                                       (g is ShotgunItem gun ? $" shells {gun.shellsLoaded}, safety {(gun.safetyOn ? "on" : "off")}" : ""));
                 Console.WriteLine($"  credits ${StubWorld.Terminal.groupCredits}; {Moon()}; day {StubWorld.Round.gameStats.daysSpent}; " +
                                   (StubWorld.Round.inShipPhase ? "in orbit" : StubWorld.Round.shipHasLanded ? "landed" : "landing"));
+                if (StubWorld.Round.SpawnedShipUnlockables.Count > 0)
+                    Console.WriteLine("  suits and furniture put out: " + string.Join(", ", StubWorld.Round.SpawnedShipUnlockables.Keys.OrderBy(i => i)
+                        .Select(i => StubWorld.Round.unlockablesList.unlockables[i].unlockableName)));
                 break;
             case "route": Console.WriteLine(StubWorld.Route(rest) ? "routing to " + rest + "." : "no such moon."); break;
-            case "lever": StubWorld.PullLever(); Console.WriteLine("[lever tip] " + StubWorld.Lever.triggerScript.hoverTip); break;
+            case "lever": StubWorld.PullLever(); StubWorld.Wait(StubEngine.FrameSeconds); Console.WriteLine("[lever tip] " + StubWorld.Lever.triggerScript.hoverTip); break;
             case "takeoff": StubWorld.Takeoff(); break;
             case "die": Console.WriteLine(StubWorld.Die(rest) ? "died: " + rest : "no such player."); break;
             case "grab":

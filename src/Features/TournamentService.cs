@@ -243,10 +243,11 @@ namespace SimpleHQ.Features
             // The summary is posted before Reset, which drops the circuit progress it reports.
             TournamentRun.PostSeries();          // the series summary
             TournamentApply.Revert();            // put the standard loadout and tool set back
-            Features.CruiserService.OnTournamentEnd();
             Features.SuitService.Revert("the tournament ended");
             Features.DecorService.Revert("the tournament ended");
             Reset();
+            // After Reset: its orbit wait runs at once and only removes once the mode is off.
+            Features.CruiserService.OnTournamentEnd();
             Core.TournamentNet.Publish();
             GameNetworkManager gnm = GameNetworkManager.Instance;
             // The lobby is only reopened before the game has started; a session already under way

@@ -39,6 +39,9 @@ public class GameNetworkManager : MonoBehaviour
         ES3.Save("shipGrabbableItemIDs", aboard.Select(o => all.IndexOf(o.itemProperties)).ToArray(), file);
         ES3.Save("shipScrapValues", aboard.Where(o => o.itemProperties.isScrap).Select(o => o.scrapValue).ToArray(), file);
         ES3.Save("shipItemSaveData", aboard.Select(o => o.itemProperties.saveItemVariable ? o.GetItemDataToSave() : 0).ToArray(), file);
+        // The suits and furniture the crew bought (by unlockable index).
+        var unlockables = sor.unlockablesList != null ? sor.unlockablesList.unlockables : new List<UnlockableItem>();
+        ES3.Save("UnlockedShipObjects", Enumerable.Range(0, unlockables.Count).Where(i => unlockables[i].hasBeenUnlockedByPlayer).ToArray(), file);
     }
 
     /// <summary>Reads the save back: seed, days, credits, and the items put aboard again.</summary>
