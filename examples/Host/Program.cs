@@ -10,7 +10,7 @@ using UnityEngine;
 internal static class Program
 {
     private static int _chatSeen, _shownSeen;
-    private static bool _bannerUp;
+    private static bool _bannerUp, _tournamentOn;
 
     private static int Main(string[] args)
     {
@@ -130,6 +130,8 @@ internal static class Program
         for (; _chatSeen < chat.Count; _chatSeen++) Console.WriteLine("[chat] " + Plain(chat[_chatSeen]));
         var shown = StubWorld.Hud.Shown;
         for (; _shownSeen < shown.Count; _shownSeen++) Console.WriteLine(shown[_shownSeen]);
+        if (SimpleHQ.Core.TournamentNet.ActiveHere != _tournamentOn)
+            Console.WriteLine("[tournament mode: " + ((_tournamentOn = !_tournamentOn) ? "on" : "off") + " here]");
         var hud = StubWorld.Hud;
         bool up = hud.reachedProfitQuotaAnimator.GetBool("display");
         if (up != _bannerUp)

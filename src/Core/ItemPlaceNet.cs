@@ -300,9 +300,13 @@ internal static class ItemPlaceNet
         {
             reader.ReadValueSafe(out int placed);
             reader.ReadValueSafe(out int missingCount);
-            reader.ReadValueSafe(out bool extended);
 
-            // Old payloads end here - no batch number, no ids.
+            // Old payloads end here - no flag, no batch number, no ids.
+            if (reader.TryBeginRead(sizeof(bool)))
+            {
+                reader.ReadValue(out bool extended);
+            }
+
             int seq = -1;
             int held = 0;
             var missing = new List<ulong>();

@@ -307,6 +307,8 @@ public static class StubWorld
         // the session starting again in the other role.
         if (Round.sessionStarts == 0) StubEngine.Step();
         else typeof(StartOfRound).GetMethod("Start", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Round, null);
+        // A joined player's machine then gets the host's sync of the ship's unlockables and items.
+        if (!host) Round.SyncShipUnlockablesClientRpc(new int[0], true, new Vector3[0], new Vector3[0], new int[0], new int[0], new int[0], new int[0]);
     }
 
     /// <summary>Hands over every message the other role sent since the last delivery.</summary>
