@@ -108,6 +108,8 @@ namespace SimpleHQ.Tests
             Assert.Equal("A tournament run is in progress.", StubWorld.Join("Carl"));
             StubWorld.ChatAs("Bob", "/tournament");
             Assert.Equal("HQ: Tournament mode ON, waiting at the Company for the code. Lobby locked, mod commands off.", World.LastChat());
+            StubWorld.Chat("/tournament end");
+            Assert.True(StubWorld.Game.lobbyJoinable);
         }
 
         [Fact]
@@ -201,7 +203,7 @@ namespace SimpleHQ.Tests
             Assert.Contains("HQ: SERIES OVER: 2 run(s), $240 in total.", World.Chat());
             Assert.Contains("HQ: Tournament mode OFF (Cup). Mod commands are back.", World.Chat());
             Assert.False(TournamentInfo.Active);
-            Assert.True(StubWorld.Game.lobbyJoinable);
+            Assert.False(StubWorld.Game.lobbyJoinable);   // the game had started: the session stays closed
             Assert.False(Vow.overrideWeather);
             Assert.False(StubWorld.Round.overrideRandomSeed);
             Assert.False(TournamentApply.LeverLocked);

@@ -97,7 +97,6 @@ public class StartOfRound : NetworkBehaviour
         inShipPhase = true;
         foreach (var p in allPlayerScripts) if (p != null) p.isPlayerDead = false;
         allPlayersDead = false;
-        if (GameNetworkManager.Instance != null) GameNetworkManager.Instance.gameHasStarted = false;
         SetShipReadyToLand();
     }
 
