@@ -22,7 +22,7 @@ internal static class Program
 
         StubWorld.Build(Path.GetFullPath(args[0]), save);
         StubWorld.ListPlugin("local.simplehq", "SimpleHQ", "0.4.20");
-        if (simpleSell) { StubWorld.ListPlugin("local.simplesell", "SimpleSell", "1.0.0"); SimpleSell.WhitelistInfo.Ids.Clear(); }
+        if (simpleSell) { StubWorld.ListPlugin("local.simplesell", "SimpleSell", "1.0.0"); Whitelist(0); }
         var bepinex = new GameObject("BepInEx_Manager");
         UnityEngine.Object.DontDestroyOnLoad(bepinex);
         bepinex.AddComponent<SimpleHQ.Plugin>();
@@ -89,8 +89,8 @@ internal static class Program
             case "lobby": StubWorld.SetLobbyPublic(rest == "public"); Console.WriteLine("lobby is " + (rest == "public" ? "public" : "friends only") + "."); break;
             case "whitelist":
                 var p = StubWorld.Player(rest);
-                if (p == null) { Console.WriteLine("no such player."); break; }
-                SimpleSell.WhitelistInfo.Ids.Add(p.playerSteamId);
+                if (p == null || !BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("local.simplesell")) { Console.WriteLine("no such player, or no --simplesell."); break; }
+                Whitelist(p.playerSteamId);
                 Console.WriteLine(rest + " is whitelisted.");
                 break;
             case "wait": StubWorld.Wait(float.Parse(rest, System.Globalization.CultureInfo.InvariantCulture)); break;
@@ -99,6 +99,10 @@ internal static class Program
             case "deliver": Console.WriteLine($"delivered {StubWorld.Deliver()} message(s)."); break;
         }
     }
+
+    /// <summary>The peer plugin's assembly is loaded only when it is present (--simplesell).</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static void Whitelist(ulong steamId) { if (steamId != 0) SimpleSell.WhitelistInfo.Ids.Add(steamId); }
 
     private static bool IsCommand(string verb) => new[]
     {

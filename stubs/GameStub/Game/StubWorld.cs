@@ -39,6 +39,7 @@ public static class StubWorld
     {
         StubEngine.Reset();
         StubNetwork.Reset();
+        Chainloader.PluginInfos.Clear();
         _chats.Clear();
         _role = "host";
         _nextClientId = 1;
