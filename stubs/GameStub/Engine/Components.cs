@@ -16,17 +16,7 @@ namespace UnityEngine
         [StubNoClone] private Transform _transform;
         [StubNoClone] internal bool _prefab;
 
-        public int layer;
-        public string tag = "Untagged";
-
-        public GameObject() : this("New Game Object", register: true) { }
-
         public GameObject(string name) : this(name, register: true) { }
-
-        public GameObject(string name, params Type[] components) : this(name, register: true)
-        {
-            if (components != null) foreach (var t in components) AddComponent(t);
-        }
 
         internal GameObject(string name, bool register)
         {
@@ -38,8 +28,6 @@ namespace UnityEngine
         public Transform transform => _transform;
         public GameObject gameObject => this;
 
-        public bool activeSelf => _activeSelf;
-
         public bool activeInHierarchy
         {
             get
@@ -49,8 +37,6 @@ namespace UnityEngine
                 return p == null || p.gameObject.activeInHierarchy;
             }
         }
-
-        public bool CompareTag(string t) => tag == t;
 
         /// <summary>True when this object or a parent was marked with StubEngine.MakePrefab.</summary>
         internal bool StubInPrefab
@@ -72,9 +58,6 @@ namespace UnityEngine
             if (!was && now) StubActivateTree();
             else if (was && !now) StubDeactivateTree();
         }
-
-        public static GameObject Find(string name)
-            => StubRegistry.Objects.FirstOrDefault(g => !g._destroyed && g.activeInHierarchy && g.name == name);
 
         // ------------------------------------------------------------ components
 
@@ -111,16 +94,7 @@ namespace UnityEngine
             return null;
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>() => _components.Where(c => !c._destroyed && c is T).Cast<T>().ToArray();
-
-        public Component[] GetComponents(Type type)
-            => _components.Where(c => !c._destroyed && type.IsInstanceOfType(c)).ToArray();
 
         internal IEnumerable<GameObject> StubSubtree(bool includeInactive)
         {
@@ -138,21 +112,14 @@ namespace UnityEngine
                     yield return t.gameObject;
         }
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-
         public T GetComponentInChildren<T>(bool includeInactive)
-            => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
-
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-
-        public Component GetComponentInChildren(Type type, bool includeInactive)
         {
             foreach (var g in StubSubtree(includeInactive))
             {
-                var c = g.GetComponent(type);
+                var c = g.GetComponent<T>();
                 if (c != null) return c;
             }
-            return null;
+            return default;
         }
 
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
@@ -163,26 +130,18 @@ namespace UnityEngine
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
 
         public T GetComponentInParent<T>(bool includeInactive)
-            => (T)(object)GetComponentInParent(typeof(T), includeInactive);
-
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
-
-        public Component GetComponentInParent(Type type, bool includeInactive)
         {
             foreach (var g in StubAncestry(includeInactive))
             {
-                var c = g.GetComponent(type);
+                var c = g.GetComponent<T>();
                 if (c != null) return c;
             }
-            return null;
+            return default;
         }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-            => StubAncestry(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
 
         // ------------------------------------------------------------ life cycle
 
-        /// <summary>Awake / OnEnable / queued Start for every component now active in this subtree.</summary>
+        /// <summary>Awake / queued Start for every component now active in this subtree.</summary>
         internal void StubActivateTree()
         {
             foreach (var g in StubSubtree(false).ToArray())
@@ -242,42 +201,15 @@ namespace UnityEngine
             set { if (_gameObject != null) _gameObject.name = value; else base.name = value; }
         }
 
-        public string tag
-        {
-            get => _gameObject?.tag;
-            set { if (_gameObject != null) _gameObject.tag = value; }
-        }
-
-        public bool CompareTag(string t) => _gameObject != null && _gameObject.CompareTag(t);
-
         public T GetComponent<T>() => _gameObject == null ? default : _gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => _gameObject?.GetComponent(type);
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-        public T[] GetComponents<T>() => _gameObject?.GetComponents<T>() ?? new T[0];
-        public Component[] GetComponents(Type type) => _gameObject?.GetComponents(type) ?? new Component[0];
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive)
-            => _gameObject == null ? default : _gameObject.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type, bool includeInactive = false)
-            => _gameObject?.GetComponentInChildren(type, includeInactive);
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+        public T GetComponentInChildren<T>()
+            => _gameObject == null ? default : _gameObject.GetComponentInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive)
             => _gameObject?.GetComponentsInChildren<T>(includeInactive) ?? new T[0];
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
             => _gameObject == null ? default : _gameObject.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type type, bool includeInactive = false)
-            => _gameObject?.GetComponentInParent(type, includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-            => _gameObject?.GetComponentsInParent<T>(includeInactive) ?? new T[0];
 
         // ------------------------------------------------------------ life cycle (MonoBehaviours only)
-
-        internal virtual bool StubEnabled => true;
 
         internal void StubAwakeEnable()
         {
@@ -288,12 +220,8 @@ namespace UnityEngine
                 StubReflect.Call(this, "Awake");
                 if (_destroyed) return;
             }
-            if (!StubEnabled || _gameObject == null || !_gameObject.activeInHierarchy) return;
-            if (!_onEnabledCalled)
-            {
-                _onEnabledCalled = true;
-                StubReflect.Call(this, "OnEnable");
-            }
+            if (_gameObject == null || !_gameObject.activeInHierarchy) return;
+            _onEnabledCalled = true;
             if (!_started && !_startQueued)
             {
                 _startQueued = true;
@@ -315,7 +243,6 @@ namespace UnityEngine
         {
             if (_destroyed) return;
             StubDisable();
-            if (_awoken) StubReflect.Call(this, "OnDestroy");
             if (this is MonoBehaviour mb) StubEngine.StopCoroutinesOf(mb);
             StubOnDestroyed();
             _destroyed = true;
@@ -333,73 +260,22 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component
-    {
-        private bool _enabled = true;
-
-        public bool enabled
-        {
-            get => _enabled;
-            set
-            {
-                if (_enabled == value) return;
-                _enabled = value;
-                if (_gameObject == null || !_gameObject.activeInHierarchy) return;
-                if (value) StubAwakeEnable();
-                else StubDisable();
-            }
-        }
-
-        public bool isActiveAndEnabled => _enabled && !_destroyed && _gameObject != null && _gameObject.activeInHierarchy;
-
-        internal override bool StubEnabled => _enabled;
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         public Coroutine StartCoroutine(IEnumerator routine) => StubEngine.StartCoroutine(this, routine);
-
-        public Coroutine StartCoroutine(string methodName)
-        {
-            var m = GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
-                | System.Reflection.BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-            return m == null ? null : StartCoroutine((IEnumerator)m.Invoke(this, null));
-        }
-
-        public void StopCoroutine(Coroutine routine) => StubEngine.StopCoroutine(routine);
-        public void StopCoroutine(IEnumerator routine) => StubEngine.StopCoroutine(this, routine);
-        public void StopAllCoroutines() => StubEngine.StopCoroutinesOf(this);
-
-        /// <summary>Calls the named method (any visibility, no arguments) after that many clock seconds.</summary>
-        public void Invoke(string methodName, float time)
-        {
-            StubEngine.Schedule(time, () =>
-            {
-                if (this == null) return;
-                var m = StubReflect.Find(GetType(), methodName);
-                if (m != null) StubReflect.Call(this, methodName);
-            }, this);
-        }
-
-        public void CancelInvoke() => StubEngine.CancelScheduled(this);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         [StubNoClone] internal Transform _parent;
         [StubNoClone] internal readonly List<Transform> _children = new List<Transform>();
 
         private Vector3 _localPosition;
         private Quaternion _localRotation = Quaternion.identity;
-        private Vector3 _localScale = Vector3.one;
 
         internal Transform() { }
 
         public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
-        public Quaternion localRotation { get => _localRotation; set => _localRotation = value; }
-        public Vector3 localScale { get => _localScale; set => _localScale = value; }
 
         /// <summary>Parent position plus the parent's rotation applied to the local offset (scale is ignored).</summary>
         public Vector3 position
@@ -414,34 +290,11 @@ namespace UnityEngine
             set => _localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => _localRotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
 
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
-        {
-            this.position = position;
-            this.rotation = rotation;
-        }
-
-        public Transform parent
-        {
-            get => _parent;
-            set => SetParent(value, true);
-        }
-
-        public Transform root
-        {
-            get
-            {
-                Transform t = this;
-                while (t._parent != null) t = t._parent;
-                return t;
-            }
-        }
+        public Transform parent => _parent;
 
         public void SetParent(Transform parent) => SetParent(parent, true);
 
@@ -465,10 +318,6 @@ namespace UnityEngine
             }
         }
 
-        public int childCount => _children.Count;
-
-        public Transform GetChild(int index) => _children[index];
-
         public Transform Find(string n)
         {
             foreach (var c in _children) if (c.name == n) return c;
@@ -484,11 +333,6 @@ namespace UnityEngine
             return false;
         }
 
-        public Vector3 TransformPoint(Vector3 p) => position + rotation * p;
         public Vector3 InverseTransformPoint(Vector3 p) => Quaternion.Inverse(rotation) * (p - position);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-
-        public IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();
     }
 }

@@ -25,118 +25,34 @@ namespace BepInEx.Configuration
         public bool Equals(ConfigDefinition other) => other != null && Section == other.Section && Key == other.Key;
         public override bool Equals(object obj) => obj is ConfigDefinition d && Equals(d);
         public override int GetHashCode() => HashCode.Combine(Section, Key);
-        public override string ToString() => Section + "." + Key;
-    }
-
-    public abstract class AcceptableValueBase
-    {
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-        public Type ValueType { get; }
-        public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
-        public abstract string ToDescriptionString();
-    }
-
-    public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
-    {
-        public T MinValue { get; }
-        public T MaxValue { get; }
-
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
-        {
-            MinValue = minValue;
-            MaxValue = maxValue;
-        }
-
-        public override object Clamp(object value)
-        {
-            if (MinValue.CompareTo(value) > 0) return MinValue;
-            if (MaxValue.CompareTo(value) < 0) return MaxValue;
-            return value;
-        }
-
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-        public override string ToDescriptionString() => $"# Acceptable value range: From {MinValue} to {MaxValue}";
-    }
-
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public T[] AcceptableValues { get; }
-
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T)) { AcceptableValues = acceptableValues; }
-
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues.FirstOrDefault();
-        public override bool IsValid(object value) => value is T v && AcceptableValues.Any(x => x.Equals(v));
-        public override string ToDescriptionString()
-            => "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => x.ToString()));
-    }
-
-    public class ConfigDescription
-    {
-        public string Description { get; }
-        public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
-
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
-        {
-            Description = description ?? "";
-            AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
-        }
-
-        public static ConfigDescription Empty { get; } = new ConfigDescription("");
-    }
-
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
-        public ConfigEntryBase ChangedSetting { get; }
     }
 
     public abstract class ConfigEntryBase
     {
-        protected internal ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType,
-                                           object defaultValue, ConfigDescription configDescription)
+        protected internal ConfigEntryBase(ConfigFile configFile, Type settingType, object defaultValue, string description)
         {
             ConfigFile = configFile;
-            Definition = definition;
             SettingType = settingType;
             DefaultValue = defaultValue;
-            Description = configDescription ?? ConfigDescription.Empty;
+            Description = description ?? "";
         }
 
         public ConfigFile ConfigFile { get; }
-        public ConfigDefinition Definition { get; }
-        public ConfigDescription Description { get; }
+        public string Description { get; }
         public Type SettingType { get; }
         public object DefaultValue { get; }
-        public abstract object BoxedValue { get; set; }
-
-        internal abstract void StubSetQuietly(object value);
+        public abstract object BoxedValue { get; }
 
         public string GetSerializedValue() => TomlTypeConverter.ConvertToString(BoxedValue, SettingType);
 
-        public void SetSerializedValue(string value)
-        {
-            try { BoxedValue = TomlTypeConverter.ConvertToValue(value, SettingType); }
-            catch (Exception) { /* a value the type can't read keeps the current one */ }
-        }
-
-        protected T ClampValue<T>(T value)
-            => Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
-
-        protected void OnSettingChanged(object sender) => ConfigFile.OnSettingChanged(sender, this);
-
         internal void WriteDescription(StringBuilder sb)
         {
-            if (!string.IsNullOrEmpty(Description.Description))
-                foreach (var line in Description.Description.Replace("\r", "").Split('\n'))
+            if (!string.IsNullOrEmpty(Description))
+                foreach (var line in Description.Replace("\r", "").Split('\n'))
                     sb.Append("## ").Append(line).Append('\n');
             sb.Append("# Setting type: ").Append(SettingType.Name).Append('\n');
             sb.Append("# Default value: ").Append(TomlTypeConverter.ConvertToString(DefaultValue, SettingType)).Append('\n');
-            if (Description.AcceptableValues != null)
-                sb.Append(Description.AcceptableValues.ToDescriptionString()).Append('\n');
-            else if (SettingType.IsEnum)
+            if (SettingType.IsEnum)
                 sb.Append("# Acceptable values: ").Append(string.Join(", ", Enum.GetNames(SettingType))).Append('\n');
         }
     }
@@ -145,37 +61,27 @@ namespace BepInEx.Configuration
     {
         private T _typedValue;
 
-        internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription configDescription)
-            : base(configFile, definition, typeof(T), defaultValue, configDescription)
+        internal ConfigEntry(ConfigFile configFile, T defaultValue, string description)
+            : base(configFile, typeof(T), defaultValue, description)
         {
             _typedValue = defaultValue;
         }
 
-        public event EventHandler SettingChanged;
-
-        /// <summary>Setting a different value saves the file (when the file's SaveOnConfigSet is on).</summary>
+        /// <summary>Setting a different value saves the file.</summary>
         public T Value
         {
             get => _typedValue;
             set
             {
-                value = ClampValue(value);
                 if (EqualityComparer<T>.Default.Equals(_typedValue, value)) return;
                 _typedValue = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
-                OnSettingChanged(this);
+                ConfigFile.Save();
             }
         }
 
-        internal void SetQuietly(T value) => _typedValue = ClampValue(value);
+        internal void SetQuietly(T value) => _typedValue = value;
 
-        internal override void StubSetQuietly(object value) => SetQuietly((T)value);
-
-        public override object BoxedValue
-        {
-            get => Value;
-            set => Value = (T)value;
-        }
+        public override object BoxedValue => Value;
     }
 
     public class ConfigFile
@@ -184,53 +90,23 @@ namespace BepInEx.Configuration
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
         private readonly Dictionary<ConfigDefinition, string> _orphans = new Dictionary<ConfigDefinition, string>();
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath ?? throw new ArgumentNullException(nameof(configPath)));
             _owner = ownerMetadata;
-            if (File.Exists(ConfigFilePath)) Reload();
-            else if (saveOnInit) Save();
+            if (!File.Exists(ConfigFilePath) && saveOnInit) Save();
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
-
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public event EventHandler ConfigReloaded;
-
-        public ICollection<ConfigDefinition> Keys => _entries.Keys;
-        public int Count => _entries.Count;
-        public bool ContainsKey(ConfigDefinition key) => _entries.ContainsKey(key);
-        public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
-        public ConfigEntryBase this[string section, string key] => _entries[new ConfigDefinition(section, key)];
-
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
-            => TryGetEntry(new ConfigDefinition(section, key), out entry);
-
-        public bool TryGetEntry<T>(ConfigDefinition key, out ConfigEntry<T> entry)
-        {
-            entry = _entries.TryGetValue(key, out var e) ? e as ConfigEntry<T> : null;
-            return entry != null;
-        }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
-            => Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
-
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
-            => Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
-
-        public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
         {
-            if (!TomlTypeConverter.CanConvert(typeof(T)))
-                throw new ArgumentException($"Type {typeof(T)} is not supported by the config system.");
+            var configDefinition = new ConfigDefinition(section, key);
             if (_entries.TryGetValue(configDefinition, out var existing))
                 return (ConfigEntry<T>)existing;
 
-            var entry = new ConfigEntry<T>(this, configDefinition, defaultValue, configDescription);
+            var entry = new ConfigEntry<T>(this, defaultValue, description);
             _entries[configDefinition] = entry;
-
             // The file is read fresh, so a value written there since the last read is taken.
             var fromFile = new Dictionary<ConfigDefinition, string>();
             if (File.Exists(ConfigFilePath)) ReadInto(fromFile);
@@ -244,24 +120,6 @@ namespace BepInEx.Configuration
             }
             Save();
             return entry;
-        }
-
-        /// <summary>Reads the file again; bound entries take the values written there.</summary>
-        public void Reload()
-        {
-            var read = new Dictionary<ConfigDefinition, string>();
-            ReadInto(read);
-            _orphans.Clear();
-            foreach (var kv in read)
-            {
-                if (_entries.TryGetValue(kv.Key, out var e))
-                {
-                    try { e.StubSetQuietly(TomlTypeConverter.ConvertToValue(kv.Value, e.SettingType)); }
-                    catch (Exception) { }
-                }
-                else _orphans[kv.Key] = kv.Value;
-            }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         private void ReadInto(Dictionary<ConfigDefinition, string> into)
@@ -318,20 +176,11 @@ namespace BepInEx.Configuration
             }
             File.WriteAllText(ConfigFilePath, sb.ToString(), new UTF8Encoding(false));
         }
-
-        internal void OnSettingChanged(object sender, ConfigEntryBase changedEntry)
-        {
-            SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changedEntry));
-            if (SaveOnConfigSet) Save();
-        }
     }
 
     /// <summary>How values are written to and read from the file.</summary>
-    public static class TomlTypeConverter
+    internal static class TomlTypeConverter
     {
-        public static bool CanConvert(Type type)
-            => type == typeof(string) || type == typeof(bool) || type.IsEnum || type.IsPrimitive || type == typeof(decimal);
-
         public static string ConvertToString(object value, Type valueType)
         {
             if (value == null) return "";

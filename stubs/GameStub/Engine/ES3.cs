@@ -2,9 +2,7 @@
 // a JSON object in <Application.persistentDataPath>/<filePath> (see ES3.PathOf) and read fresh on every
 // call, so copying a save file aside and back works. Uses System.Text.Json.
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using UnityEngine;
@@ -45,15 +43,6 @@ public static class ES3
         Write(filePath, data);
     }
 
-    /// <summary>The stored value; throws KeyNotFoundException when the key is not in the file.</summary>
-    public static T Load<T>(string key, string filePath)
-    {
-        var data = Read(filePath);
-        if (!data.TryGetPropertyValue(key, out var node))
-            throw new KeyNotFoundException($"Key \"{key}\" was not found in file \"{filePath}\".");
-        return node == null ? default : node.Deserialize<T>(Options);
-    }
-
     public static T Load<T>(string key, string filePath, T defaultValue)
     {
         var data = Read(filePath);
@@ -66,21 +55,4 @@ public static class ES3
         if (!File.Exists(PathOf(filePath))) return false;
         return Read(filePath).ContainsKey(key);
     }
-
-    public static bool FileExists(string filePath) => File.Exists(PathOf(filePath));
-
-    public static void DeleteKey(string key, string filePath)
-    {
-        if (!FileExists(filePath)) return;
-        var data = Read(filePath);
-        if (data.Remove(key)) Write(filePath, data);
-    }
-
-    public static void DeleteFile(string filePath)
-    {
-        string path = PathOf(filePath);
-        if (File.Exists(path)) File.Delete(path);
-    }
-
-    public static string[] GetKeys(string filePath) => FileExists(filePath) ? Read(filePath).Select(kv => kv.Key).ToArray() : new string[0];
 }

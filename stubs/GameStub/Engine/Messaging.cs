@@ -11,8 +11,6 @@ namespace Unity.Netcode
 {
     public enum NetworkDelivery
     {
-        Unreliable = 0,
-        UnreliableSequenced = 1,
         Reliable = 2,
         ReliableSequenced = 3,
         ReliableFragmentedSequenced = 4,
@@ -30,18 +28,9 @@ namespace Unity.Netcode
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback)
             => StubNetwork.Handlers[name] = callback;
 
-        public void UnregisterNamedMessageHandler(string name) => StubNetwork.Handlers.Remove(name);
-
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream,
                                      NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
             => Keep(messageName, clientId, messageStream);
-
-        public void SendNamedMessage(string messageName, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream,
-                                     NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
-        {
-            if (clientIds == null) throw new ArgumentNullException(nameof(clientIds));
-            foreach (var id in clientIds) Keep(messageName, id, messageStream);
-        }
 
         public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream,
                                           NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
@@ -70,9 +59,6 @@ namespace Unity.Netcode
         public byte[] Bytes;
         /// <summary>Whether the host role sent it.</summary>
         public bool FromHost;
-
-        public override string ToString()
-            => $"{Name} from {Sender}{(FromHost ? " (host)" : "")} to {(Target.HasValue ? Target.Value.ToString() : "all")}, {Bytes?.Length ?? 0} byte(s)";
     }
 
     /// <summary>
@@ -86,9 +72,6 @@ namespace Unity.Netcode
 
         internal static readonly Dictionary<string, CustomMessagingManager.HandleNamedMessageDelegate> Handlers =
             new Dictionary<string, CustomMessagingManager.HandleNamedMessageDelegate>();
-
-        /// <summary>The names that have a handler registered now.</summary>
-        public static IReadOnlyCollection<string> HandlerNames => Handlers.Keys.ToList();
 
         /// <summary>Forgets every registered handler (a role switch: the other machine's handlers are not here).</summary>
         public static void ClearHandlers() => Handlers.Clear();

@@ -12,19 +12,11 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
         HideAndDontSave = 61,
     }
 
     public enum FindObjectsInactive { Exclude = 0, Include = 1 }
-    public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
+    public enum FindObjectsSortMode { None = 0 }
 
     /// <summary>Marks an engine-internal field that Instantiate must not copy.</summary>
     [AttributeUsage(AttributeTargets.Field)]
@@ -103,24 +95,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object
             => (T)StubClone.Clone(original, null, null, parent, false);
 
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-            => (T)StubClone.Clone(original, null, null, parent, worldPositionStays);
-
-        public static Object Instantiate(Object original)
-            => StubClone.Clone(original, null, null, null, false);
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
-            => StubClone.Clone(original, position, rotation, null, false);
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
-            => StubClone.Clone(original, position, rotation, parent, false);
-
-        public static Object Instantiate(Object original, Transform parent)
-            => StubClone.Clone(original, null, null, parent, false);
-
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
-            => StubClone.Clone(original, null, null, parent, instantiateInWorldSpace);
-
         // ---------------------------------------------------------------- Destroy
 
         public static void Destroy(Object obj)
@@ -134,15 +108,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>The delay is honoured on the stand-in clock.</summary>
-        public static void Destroy(Object obj, float t)
-        {
-            if (t <= 0f) { Destroy(obj); return; }
-            StubEngine.Schedule(t, () => Destroy(obj));
-        }
-
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
-
         public static void DontDestroyOnLoad(Object target)
         {
             if (!IsNull(target)) target._dontDestroyOnLoad = true;
@@ -153,70 +118,25 @@ namespace UnityEngine
         public static T FindObjectOfType<T>() where T : Object
             => StubRegistry.Find(typeof(T), false).OfType<T>().FirstOrDefault();
 
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object
-            => StubRegistry.Find(typeof(T), includeInactive).OfType<T>().FirstOrDefault();
-
         public static T[] FindObjectsOfType<T>() where T : Object
             => StubRegistry.Find(typeof(T), false).OfType<T>().ToArray();
-
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
-            => StubRegistry.Find(typeof(T), includeInactive).OfType<T>().ToArray();
-
-        public static Object FindObjectOfType(Type type)
-            => StubRegistry.Find(type, false).FirstOrDefault();
-
-        public static Object[] FindObjectsOfType(Type type)
-            => StubRegistry.Find(type, false).ToArray();
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
             => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
 
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
         {
-            var found = StubRegistry.Find(typeof(T), findObjectsInactive == FindObjectsInactive.Include).OfType<T>();
-            if (sortMode == FindObjectsSortMode.InstanceID) found = found.OrderBy(o => o.GetInstanceID());
-            return found.ToArray();
+            return StubRegistry.Find(typeof(T), findObjectsInactive == FindObjectsInactive.Include).OfType<T>().ToArray();
         }
-
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
-            => FindObjectOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
-            => FindObjectOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
     }
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-
-        public static ScriptableObject CreateInstance(Type type)
-        {
-            var so = (ScriptableObject)StubReflect.Create(type);
-            StubReflect.Call(so, "Awake");
-            StubReflect.Call(so, "OnEnable");
-            return so;
-        }
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)StubReflect.Create(typeof(T));
     }
 
-    // Inspector attributes some Unity code carries; they do nothing here.
-    [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
-    public sealed class HeaderAttribute : Attribute { public readonly string header; public HeaderAttribute(string header) { this.header = header; } }
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class TooltipAttribute : Attribute { public readonly string tooltip; public TooltipAttribute(string tooltip) { this.tooltip = tooltip; } }
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
-    public sealed class SpaceAttribute : Attribute { public SpaceAttribute() { } public SpaceAttribute(float height) { } }
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class RequireComponent : Attribute { public RequireComponent(Type type) { } }
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class DisallowMultipleComponent : Attribute { }
-
     /// <summary>Reflection helpers: creating objects and calling Unity's message methods
-    /// (Awake, Start, Update, OnEnable, OnDisable, OnDestroy) where a class declares them.</summary>
+    /// (Awake, Start, Update, OnDisable) where a class declares them.</summary>
     internal static class StubReflect
     {
         private static readonly Dictionary<(Type, string), MethodInfo> _cache = new();
@@ -327,11 +247,11 @@ namespace UnityEngine
             }
             else
             {
-                t.localPosition = position ?? srcRoot.transform.position;
-                t.localRotation = rotation ?? srcRoot.transform.rotation;
+                t.position = position ?? srcRoot.transform.position;
+                t.rotation = rotation ?? srcRoot.transform.rotation;
             }
 
-            // Awake / OnEnable / Start for the copy, as Unity does for a fresh object.
+            // Awake / Start for the copy, as Unity does for a fresh object.
             dstRoot.StubActivateTree();
 
             return map[original];
@@ -342,8 +262,6 @@ namespace UnityEngine
         {
             var dst = new GameObject(src.name, register: true);
             dst.hideFlags = src.hideFlags;
-            dst.layer = src.layer;
-            dst.tag = src.tag;
             dst._activeSelf = src._activeSelf;
             map[src] = dst;
             map[src.transform] = dst.transform;

@@ -4,7 +4,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine
 {
@@ -19,27 +18,13 @@ namespace UnityEngine
 
         internal static double Clock;
         internal static int Frame;
-        internal static float LastDelta = 0.1f;
 
         private static readonly List<Component> _pendingStart = new List<Component>();
         private static readonly List<Coroutine> _coroutines = new List<Coroutine>();
-        private static readonly List<(double at, Action action, object owner)> _timers = new List<(double, Action, object)>();
-
-        /// <summary>The clock in seconds (what Time.time and Time.realtimeSinceStartup read).</summary>
-        public static float Now => (float)Clock;
-
-        /// <summary>Frames stepped since the last Reset.</summary>
-        public static int FrameCount => Frame;
-
-        /// <summary>Every exception caught in a Start, Update, coroutine or message handler (also printed to stderr).</summary>
-        public static event Action<string> ErrorWritten;
-
-        /// <summary>The live GameObjects, in creation order.</summary>
-        public static IReadOnlyList<GameObject> AllGameObjects => StubRegistry.Objects.Where(g => !g._destroyed).ToList();
 
         /// <summary>
         /// Forgets every object (marked destroyed without calling OnDisable/OnDestroy, so old
-        /// references compare equal to null), coroutine, pending Start and timer; the clock goes back
+        /// references compare equal to null), coroutine and pending Start; the clock goes back
         /// to 0. The network side goes too: NetworkManager.Singleton becomes null, the spawned table
         /// and the id counter start over, and StubNetwork's outbox and handlers are cleared.
         /// </summary>
@@ -50,33 +35,21 @@ namespace UnityEngine
             _pendingStart.Clear();
             foreach (var c in _coroutines) c.Done = true;
             _coroutines.Clear();
-            _timers.Clear();
             Clock = 0;
             Frame = 0;
-            LastDelta = FrameSeconds;
             Unity.Netcode.NetworkManager.StubReset();
             Unity.Netcode.StubNetwork.Reset();
         }
 
         /// <summary>
-        /// One frame: the clock moves on by FrameSeconds, timers due run, pending Starts run, Update
-        /// runs on live active enabled components that declare it, then coroutines resume whose wait
+        /// One frame: the clock moves on by FrameSeconds, pending Starts run, Update
+        /// runs on live active components that declare it, then coroutines resume whose wait
         /// is over. Exceptions are printed to stderr, never thrown out of Step.
         /// </summary>
         public static void Step()
         {
             Frame++;
             Clock += FrameSeconds;
-            LastDelta = FrameSeconds;
-
-            // Timers (Destroy with a delay, Invoke).
-            foreach (var t in _timers.ToArray())
-            {
-                if (t.at > Clock + 1e-6) continue;
-                _timers.Remove(t);
-                try { t.action(); }
-                catch (Exception e) { Report("a timed call", e); }
-            }
 
             // Start, just before the first Update.
             var starts = _pendingStart.ToArray();
@@ -84,15 +57,14 @@ namespace UnityEngine
             foreach (var c in starts)
             {
                 if (c._destroyed || c.gameObject == null || c.gameObject.StubInPrefab) { c._startQueued = false; continue; }
-                if (!c.StubEnabled || c.gameObject == null || !c.gameObject.activeInHierarchy)
+                if (!c.gameObject.activeInHierarchy)
                 {
-                    _pendingStart.Add(c);   // waits until it is active and enabled
+                    _pendingStart.Add(c);   // waits until it is active
                     continue;
                 }
                 c._startQueued = false;
                 c._started = true;
-                var r = StubReflect.Call(c, "Start");
-                if (r is IEnumerator e && c is MonoBehaviour mb) mb.StartCoroutine(e);
+                StubReflect.Call(c, "Start");
             }
 
             // Update.
@@ -101,7 +73,7 @@ namespace UnityEngine
                 if (g._destroyed || !g.activeInHierarchy || g.StubInPrefab) continue;
                 foreach (var c in g._components.ToArray())
                 {
-                    if (c._destroyed || !c._started || !(c is MonoBehaviour mb) || !mb.enabled) continue;
+                    if (c._destroyed || !c._started || !(c is MonoBehaviour)) continue;
                     if (!g.activeInHierarchy) break;
                     if (StubReflect.Declares(c, "Update")) StubReflect.Call(c, "Update");
                 }
@@ -139,17 +111,10 @@ namespace UnityEngine
 
         internal static void Report(string where, Exception e)
         {
-            string line = $"[StubEngine] exception in {where}: {e}";
-            Console.Error.WriteLine(line);
-            try { ErrorWritten?.Invoke(line); } catch { }
+            Console.Error.WriteLine($"[StubEngine] exception in {where}: {e}");
         }
 
         internal static void QueueStart(Component c) => _pendingStart.Add(c);
-
-        internal static void Schedule(float seconds, Action action, object owner = null)
-            => _timers.Add((Clock + Math.Max(0f, seconds), action, owner));
-
-        internal static void CancelScheduled(object owner) => _timers.RemoveAll(t => ReferenceEquals(t.owner, owner));
 
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
@@ -166,17 +131,6 @@ namespace UnityEngine
             return co;
         }
 
-        internal static void StopCoroutine(Coroutine co)
-        {
-            if (co != null) co.Done = true;
-        }
-
-        internal static void StopCoroutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (var co in _coroutines)
-                if (ReferenceEquals(co.Owner, owner) && ReferenceEquals(co.Routine, routine)) co.Done = true;
-        }
-
         internal static void StopCoroutinesOf(MonoBehaviour owner)
         {
             foreach (var co in _coroutines)
@@ -185,12 +139,6 @@ namespace UnityEngine
 
         private static bool Ready(Coroutine co)
         {
-            if (co.WaitingOn != null) return co.WaitingOn.Done;
-            if (co.Custom != null)
-            {
-                try { return !co.Custom.keepWaiting; }
-                catch (Exception e) { Report("a yield instruction", e); co.Done = true; return false; }
-            }
             if (co.HasTime) return Clock >= co.WaitTime - 1e-6;
             return Frame >= co.ResumeFrame;
         }
@@ -212,44 +160,21 @@ namespace UnityEngine
             }
             co.ResumeFrame = Frame + 1;
             co.HasTime = false;
-            co.WaitingOn = null;
-            co.Custom = null;
             switch (current)
             {
-                case null: break;
                 case WaitForSeconds w: co.HasTime = true; co.WaitTime = Clock + w.Seconds; break;
-                case WaitForSecondsRealtime w: co.HasTime = true; co.WaitTime = Clock + w.waitTime; break;
-                case Coroutine inner: co.WaitingOn = inner; break;
-                case CustomYieldInstruction ci: co.Custom = ci; break;
-                case IEnumerator nested:
-                    co.WaitingOn = StartCoroutine(co.Owner, nested) ?? new Coroutine { Done = true };
-                    break;
-                default: break;   // WaitForEndOfFrame, WaitForFixedUpdate, anything else: next frame
+                case WaitForSecondsRealtime w: co.HasTime = true; co.WaitTime = Clock + w.Seconds; break;
+                default: break;   // null, anything else: next frame
             }
         }
     }
 
     public static class Time
     {
-        public static float time => (float)StubEngine.Clock;
-        public static double timeAsDouble => StubEngine.Clock;
         public static float realtimeSinceStartup => (float)StubEngine.Clock;
-        public static double realtimeSinceStartupAsDouble => StubEngine.Clock;
-        public static float unscaledTime => (float)StubEngine.Clock;
-        public static float timeSinceLevelLoad => (float)StubEngine.Clock;
-        public static float fixedTime => (float)StubEngine.Clock;
-        public static float deltaTime => StubEngine.LastDelta;
-        public static float unscaledDeltaTime => StubEngine.LastDelta;
-        public static float smoothDeltaTime => StubEngine.LastDelta;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        /// <summary>Kept, but the stand-in clock does not scale.</summary>
-        public static float timeScale { get; set; } = 1f;
-        public static int frameCount => StubEngine.Frame;
     }
 
-    public class YieldInstruction { }
-
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal MonoBehaviour Owner;
         internal IEnumerator Routine;
@@ -257,58 +182,18 @@ namespace UnityEngine
         internal int ResumeFrame;
         internal bool HasTime;
         internal double WaitTime;
-        internal Coroutine WaitingOn;
-        internal CustomYieldInstruction Custom;
         internal Coroutine() { }
     }
 
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal readonly float Seconds;
         public WaitForSeconds(float seconds) { Seconds = seconds; }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-
-    public abstract class CustomYieldInstruction : IEnumerator
+    public sealed class WaitForSecondsRealtime
     {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
-    }
-
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        private double _until = -1;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
-
-        public override bool keepWaiting
-        {
-            get
-            {
-                if (_until < 0) _until = StubEngine.Clock + waitTime;
-                if (StubEngine.Clock >= _until - 1e-6) { _until = -1; return false; }
-                return true;
-            }
-        }
-
-        public override void Reset() { _until = -1; }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> _predicate;
-        public WaitUntil(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => !_predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> _predicate;
-        public WaitWhile(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => _predicate();
+        internal readonly float Seconds;
+        public WaitForSecondsRealtime(float time) { Seconds = time; }
     }
 }
