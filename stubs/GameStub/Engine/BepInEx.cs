@@ -90,8 +90,15 @@ namespace BepInEx.Logging
 
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
+        /// <summary>Each printed line, for the host's part to read.</summary>
+        public static event Action<string> LineWritten;
+
         public void Log(LogLevel level, object data)
-            => Console.Out.WriteLine($"[{level,-7}:{SourceName}] {data}");
+        {
+            string line = $"[{level,-7}:{SourceName}] {data}";
+            Console.Out.WriteLine(line);
+            LineWritten?.Invoke(line);
+        }
 
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
