@@ -1,7 +1,6 @@
 // Stand-in for Unity Netcode's FastBufferWriter / FastBufferReader and Unity.Collections' Allocator
-// (see README): a real little-endian byte buffer. bool 1 byte, byte 1, short/ushort 2, int/uint/float 4,
-// long/ulong/double 8, Vector3 12, Quaternion 16, string = int length then 2 bytes a char (1 byte a
-// char with oneByteChars). The writer grows up to its max size and throws OverflowException past it;
+// (see README): a real little-endian byte buffer. bool 1 byte, byte 1, int/float 4, ulong 8,
+// Vector3 12, string = int length then 2 bytes a char (1 byte a char with oneByteChars). The writer grows up to its max size and throws OverflowException past it;
 // the reader throws OverflowException when reading past its end.
 using System;
 using System.Buffers.Binary;

@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine's GameObject / Component / Transform / Behaviour / MonoBehaviour (see README):
-// components kept in a list per GameObject, Awake/OnEnable at once (when active), Start on the next
+// Stand-in for UnityEngine's GameObject / Component / Transform / MonoBehaviour (see README):
+// components kept in a list per GameObject, Awake at once (when active), Start on the next
 // frame, a parent/child hierarchy with local and world position and rotation, and coroutines run by
 // the stand-in clock (StubEngine). Plain C#, no engine.
 using System;

@@ -1,7 +1,7 @@
 // Stand-in for BepInEx.Configuration (see README): ConfigFile at Paths.ConfigPath/<GUID>.cfg. Bind
 // reads the value from the file when the file has it, then writes the file with every entry grouped
 // by section ([Section], "## description", "# Setting type", "# Default value", "Key = value");
-// setting ConfigEntry<T>.Value saves the file. string, bool, numbers and enums are supported.
+// setting ConfigEntry<T>.Value saves the file. string, bool and number values are kept.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine's math types (see README): Mathf, Vector3, Vector2, Quaternion (Unity's
-// Z-X-Y Euler order), Bounds, Ray, Color and LayerMask, with real arithmetic.
+// Stand-in for UnityEngine's math types (see README): Mathf, Vector3, Quaternion (Unity's Z-X-Y Euler
+// order) and Bounds, with real arithmetic.
 using System;
 using System.Globalization;
 using System.Text.Json.Serialization;

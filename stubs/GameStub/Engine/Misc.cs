@@ -1,6 +1,6 @@
 // Stand-in for the rest of UnityEngine that the game's classes carry (see README): Application (the
-// data folder the host's part sets), Debug (to stderr), Animator (stores its parameters), audio,
-// renderers, cameras, lights and assets as plain objects with the members used. No engine.
+// data folder the host's part sets), Animator (stores its parameters), audio and the material as
+// plain objects with the members used. No engine.
 using System.Collections.Generic;
 
 namespace UnityEngine

@@ -1,7 +1,7 @@
 // Stand-in for Unity Netcode for GameObjects (see README): NetworkManager (one machine's role: host or
 // client, its client id, the connected ids), the spawned-object table shared by the world, NetworkObject
 // (Spawn gives the next id, Despawn takes it out), NetworkBehaviour, NetworkObjectReference,
-// NetworkVariable and the RPC attributes. No real network; messages go through StubNetwork.
+// and NetworkVariable. No real network; messages go through StubNetwork.
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine's object model (see README): UnityEngine.Object (instance ids, names,
 // "a destroyed object equals null", Instantiate as a deep copy of a GameObject hierarchy, Destroy,
-// Find...), ScriptableObject, HideFlags and the few inspector attributes. Plain C#, no engine.
+// Find...), ScriptableObject and HideFlags. Plain C#, no engine.
 using System;
 using System.Collections;
 using System.Collections.Generic;

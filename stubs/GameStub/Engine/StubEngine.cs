@@ -1,6 +1,6 @@
 // Stand-in for Unity's player loop and clock (see README): one stand-in clock that Time reads (never
 // the wall clock), frames stepped by StubEngine (pending Starts, Update on live components that
-// declare it, then coroutines), the yield instructions, and StubEngine's controls for the host's part.
+// declare it, then coroutines), the timed waits, and StubEngine's controls for the host's part.
 using System;
 using System.Collections;
 using System.Collections.Generic;
