@@ -182,6 +182,21 @@ namespace SimpleHQ.Tests
         }
 
         [Fact]
+        public void ANewerBannerKeepsItsTextsWhenTheOlderOneHides()
+        {
+            Fresh();
+            On("Bob");
+            var popup = StubWorld.Hud.reachedProfitQuotaAnimator;
+            Load(NewKit());
+            var second = NewKit();
+            second.name = "Final";
+            Load(second);
+            StubWorld.Wait(1.5f);   // past the first banner's six seconds, not the second's
+            Assert.True(popup.GetBool("display"));
+            Assert.Contains("TOURNAMENT: FINAL", popup.GetComponentsInChildren<TMPro.TMP_Text>(true).Select(t => t.text));
+        }
+
+        [Fact]
         public void EndingPostsTheSeriesAndPutsTheGameBack()
         {
             Fresh();
