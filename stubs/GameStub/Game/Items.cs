@@ -9,9 +9,7 @@ using UnityEngine;
 public class Item : ScriptableObject
 {
     public string itemName;
-    public int itemId;
     public bool isScrap;
-    public int creditsWorth;
     public bool saveItemVariable;
     public GameObject spawnPrefab;
     public Vector3 restingRotation;
@@ -36,7 +34,6 @@ public class GrabbableObject : NetworkBehaviour
     public PlayerControllerB playerHeldBy;
     public bool isInShipRoom;
     public bool isInElevator;
-    public bool isInFactory;
     public bool deactivated;
     public bool grabbable = true;
     public bool grabbableToEnemies = true;

@@ -9,11 +9,9 @@ public class SelectableLevel : ScriptableObject
 {
     public string PlanetName;
     public int levelID;
-    public string sceneName;
     public LevelWeatherType currentWeather = LevelWeatherType.None;
     public bool overrideWeather;
     public LevelWeatherType overrideWeatherType = LevelWeatherType.None;
-    public bool planetHasTime = true;
 }
 
 [Serializable]
@@ -43,7 +41,6 @@ public class UnlockablesList : ScriptableObject
 public class EndOfGameStats
 {
     public int daysSpent;
-    public int scrapValueCollected;
     public int deaths;
 }
 
@@ -59,6 +56,5 @@ public class QuotaSettings
 
 public class HostSettings
 {
-    public string lobbyName = "";
     public bool isLobbyPublic;
 }

@@ -18,11 +18,9 @@ namespace GameNetcodeStuff
         public bool isInElevator = true;
         public int currentSuitID;
         public GrabbableObject currentlyHeldObjectServer;
-        public GrabbableObject[] ItemSlots = new GrabbableObject[4];
         public Transform physicsParent;
         public Transform overridePhysicsParent;
         public StartOfRound playersManager;
-        public InteractTrigger hoveringOverTrigger;
         public string cursorTip = "";
         public GrabbableObject hoveredObject;
         public InteractTrigger currentTriggerInAnimationWith;

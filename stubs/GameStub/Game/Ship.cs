@@ -10,7 +10,6 @@ using UnityEngine;
 public class InteractTrigger : MonoBehaviour
 {
     public string hoverTip = "";
-    public bool interactable = true;
 }
 
 public class AnimatedObjectTrigger : NetworkBehaviour
@@ -26,15 +25,14 @@ public class StartMatchLever : NetworkBehaviour
 {
     public StartOfRound playersManager;
     public InteractTrigger triggerScript;
-    public bool leverHasBeenPulled;
 
     /// <summary>Pulling the lever: in orbit it lands on the routed moon; once landed it sends the ship off.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void LeverAnimation()
     {
         if (playersManager == null) return;
-        if (playersManager.inShipPhase) { leverHasBeenPulled = true; playersManager.StartGame(); }
-        else if (playersManager.shipHasLanded) { leverHasBeenPulled = false; playersManager.ShipLeave(); }
+        if (playersManager.inShipPhase) playersManager.StartGame();
+        else if (playersManager.shipHasLanded) playersManager.ShipLeave();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -44,7 +42,7 @@ public class StartMatchLever : NetworkBehaviour
         triggerScript.hoverTip = playersManager.inShipPhase ? "Land ship : [LMB]" : "Start ship : [LMB]";
     }
 
-    public void CancelStartGameClientRpc() { leverHasBeenPulled = false; }
+    public void CancelStartGameClientRpc() { }
 }
 
 public class DepositItemsDesk : NetworkBehaviour
@@ -54,7 +52,6 @@ public class DepositItemsDesk : NetworkBehaviour
     public List<GrabbableObject> itemsOnCounter = new List<GrabbableObject>();
     public int itemsOnCounterAmount;
     public GameObject deskObjectsContainer;
-    public int lastProfit;
 
     /// <summary>The sale reaching everyone: the credits become the new total and the quota counts the profit.</summary>
     public void SellItemsClientRpc(int itemProfit, int newGroupCredits, int itemsSold, float buyingRate)
@@ -68,7 +65,6 @@ public class DepositItemsDesk : NetworkBehaviour
     /// <summary>Shows the profit on the ship's screen, then the desk is free again.</summary>
     public void SellAndDisplayItemProfits(int profit, int newGroupCredits)
     {
-        lastProfit = profit;
         inSellingItemsAnimation = false;
     }
 }
@@ -81,7 +77,6 @@ public class VehicleController : NetworkBehaviour
     public Rigidbody ragdollPhysicsBody;
     public Rigidbody windwiperPhysicsBody1;
     public Rigidbody windwiperPhysicsBody2;
-    public int vehicleID;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start() { }
@@ -92,8 +87,6 @@ public class VehicleController : NetworkBehaviour
 
 public class BuyableVehicle
 {
-    public string vehicleDisplayName;
-    public int creditsWorth;
     public GameObject vehiclePrefab;
     public GameObject secondaryPrefab;
 }
@@ -102,7 +95,6 @@ public class ShipTeleporter : NetworkBehaviour { }
 public class SignalTranslator : NetworkBehaviour { }
 public class ShipAlarmCord : NetworkBehaviour { }
 
-public class AutoParentToShip : MonoBehaviour { }
 public class PlaceableShipObject : MonoBehaviour
 {
     public int unlockableID;

@@ -134,7 +134,6 @@ public static class StubWorld
         {
             var l = ScriptableObject.CreateInstance<SelectableLevel>();
             l.PlanetName = n; l.levelID = i; l.name = n;
-            l.planetHasTime = !n.Contains("Gordion");
             return l;
         }).ToArray();
     }
@@ -143,11 +142,11 @@ public static class StubWorld
     {
         Round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
         var shop = new List<Item>();
-        void Add(string name, bool scrap, int min, int max, Type kind = null, bool saves = false, bool buy = false, int cost = 0)
+        void Add(string name, bool scrap, int min, int max, Type kind = null, bool saves = false, bool buy = false)
         {
             var item = ScriptableObject.CreateInstance<Item>();
             item.itemName = name; item.name = name; item.isScrap = scrap; item.minValue = min; item.maxValue = max;
-            item.saveItemVariable = saves; item.creditsWorth = cost; item.itemId = Round.allItemsList.itemsList.Count;
+            item.saveItemVariable = saves;
             item.restingRotation = new Vector3(0f, 0f, 90f);
             item.spawnPrefab = Prefab(name, kind ?? typeof(GrabbableObject));
             item.spawnPrefab.GetComponent<GrabbableObject>().itemProperties = item;
@@ -165,24 +164,24 @@ public static class StubWorld
         Add("Magnifying glass", true, 44, 60);
         Add("Fire axe", true, 40, 70);
         Add("Jar of pickles", true, 32, 60);
-        Add("Shovel", false, 0, 0, buy: true, cost: 30);
-        Add("Flashlight", false, 0, 0, buy: true, cost: 15);
-        Add("Pro-flashlight", false, 0, 0, buy: true, cost: 25);
-        Add("Walkie-talkie", false, 0, 0, buy: true, cost: 12);
-        Add("Jetpack", false, 0, 0, buy: true, cost: 700);
-        Add("Extension ladder", false, 0, 0, buy: true, cost: 60);
-        Add("Belt bag", false, 0, 0, typeof(BeltBagItem), buy: true, cost: 45);
+        Add("Shovel", false, 0, 0, buy: true);
+        Add("Flashlight", false, 0, 0, buy: true);
+        Add("Pro-flashlight", false, 0, 0, buy: true);
+        Add("Walkie-talkie", false, 0, 0, buy: true);
+        Add("Jetpack", false, 0, 0, buy: true);
+        Add("Extension ladder", false, 0, 0, buy: true);
+        Add("Belt bag", false, 0, 0, typeof(BeltBagItem), buy: true);
         Add("Shotgun", true, 30, 90, typeof(ShotgunItem), saves: true);
         Add("Ammo", true, 0, 0, typeof(GunAmmo));
         Add("Kitchen knife", true, 35, 35, typeof(KnifeItem));
         Add("Clipboard", false, 0, 0);
         Add("Sticky note", false, 0, 0);
         Add("Body", true, 5, 5, typeof(RagdollGrabbableObject));
-        Terminal_shop = shop.ToArray();
+        _shop = shop.ToArray();
         Round.allItemsList.itemsList.First(i => i.itemName == "Shotgun").spawnPrefab.GetComponent<ShotgunItem>().safetyOn = false;
     }
 
-    private static Item[] Terminal_shop;
+    private static Item[] _shop;
 
     private static void BuildUnlockables()
     {
@@ -250,10 +249,10 @@ public static class StubWorld
         Terminal.screenText.characterLimit = 35;
         Terminal.topRightText = Child(go, "TopRight").AddComponent<TextMeshProUGUI>();
         Terminal.topRightText.enableWordWrapping = true;
-        Terminal.buyableItemsList = Terminal_shop;
+        Terminal.buyableItemsList = _shop;
         var cruiser = Prefab("Company Cruiser", typeof(VehicleController));
         cruiser.GetComponent<VehicleController>().magnetedToShip = true;
-        Terminal.buyableVehicles = new[] { new BuyableVehicle { vehicleDisplayName = "Cruiser", creditsWorth = 370, vehiclePrefab = cruiser } };
+        Terminal.buyableVehicles = new[] { new BuyableVehicle { vehiclePrefab = cruiser } };
     }
 
     private static GameObject Child(GameObject parent, string name)
@@ -420,7 +419,7 @@ public static class StubWorld
         return g;
     }
 
-    public static VehicleController SpawnCruiser()
+    private static VehicleController SpawnCruiser()
     {
         var v = UnityEngine.Object.Instantiate(Terminal.buyableVehicles[0].vehiclePrefab, Vector3.zero, Quaternion.identity, Rounds.VehiclesContainer)
             .GetComponent<VehicleController>();

@@ -16,7 +16,6 @@ public class TerminalNode : ScriptableObject
     public int maxCharactersToType = 25;
     public int buyRerouteToMoon = -1;
     public int displayPlanetInfo = -1;
-    public int itemCost;
 }
 
 public class Terminal : NetworkBehaviour
@@ -32,7 +31,6 @@ public class Terminal : NetworkBehaviour
     public int orderedVehicleFromTerminal = -1;
     public bool vehicleInDropship;
     public int numberOfItemsInDropship;
-    public TerminalNode currentNode;
 
     /// <summary>The player pressed Enter: the game parses what was typed and shows the node it returns.</summary>
     public void OnSubmit()
@@ -45,7 +43,6 @@ public class Terminal : NetworkBehaviour
     public void LoadNewNode(TerminalNode node)
     {
         if (node == null) return;
-        currentNode = node;
         screenText.text = node.clearPreviousText ? node.displayText : screenText.text + node.displayText;
     }
 
