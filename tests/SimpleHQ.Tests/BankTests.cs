@@ -25,7 +25,7 @@ namespace SimpleHQ.Tests
         private static void Bank(params (string name, int value)[] entries)
         {
             foreach (var (name, value) in entries)
-                BankStore.Items.Add(new BankEntry { Name = name, Value = value, ItemId = StubWorld.FindItem(name)?.itemId ?? -1 });
+                BankStore.Items.Add(new BankEntry { Name = name, Value = value, ItemId = StubWorld.Round.allItemsList.itemsList.IndexOf(StubWorld.FindItem(name)) });
         }
 
         // ---- the jobs, through the chat --------------------------------------------------
