@@ -137,6 +137,8 @@ namespace SimpleHQ.Features
                 if (nm == null || !nm.IsHost) return;
                 // A locked bank is only logged here, because no player asked for this deposit.
                 if (BankGate.IsLocked(out var why)) { Plugin.Logger.LogInfo($"[Bank] auto deposit skipped: {why}"); return; }
+                // An arena save never keeps the bank, so its scrap stays on the ship.
+                if (ArenaMarker.Active) { Plugin.Logger.LogInfo("[Bank] auto deposit skipped: this save is a PVP arena"); return; }
 
                 var eligible = FindDepositable();
                 if (eligible.Count == 0) return;

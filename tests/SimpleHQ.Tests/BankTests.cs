@@ -149,6 +149,15 @@ namespace SimpleHQ.Tests
             StubWorld.Spawn("Airhorn", 30);
             StubWorld.Takeoff();
             Assert.Equal(2, BankInfo.Count);
+
+            // An arena save keeps no bank: the day's scrap stays on the ship.
+            File.WriteAllText(Path.Combine(World.Data, "SimpleHQ", "LCSaveFile1.arena.txt"), "");
+            World.New(keepData: true);
+            ModConfig.AutoDeposit.Value = true;
+            StubWorld.Spawn("Gold bar", 150);
+            StubWorld.Takeoff();
+            Assert.DoesNotContain(World.Chat(), l => l.Contains("End of day"));
+            Assert.Contains(150, ES3.Load("shipScrapValues", "LCSaveFile1", new int[0]));
         }
 
         [Fact]
