@@ -1,6 +1,6 @@
-// Stand-in for the game's round, clock and network manager (see README): StartOfRound (the ship,
-// landing, leaving, the day passing, routing, unlockables), RoundManager (scrap despawn and value
-// sync), TimeOfDay (quota and deadline) and GameNetworkManager (the save, the lobby, joins).
+// Stand-in for the game's round and clock (see README): StartOfRound (the ship, landing, leaving,
+// the day passing, routing, unlockables), RoundManager (scrap despawn and value sync), TimeOfDay
+// (quota and deadline) and ShipBuildModeManager. GameNetworkManager is in Network.cs.
 // Each method does only the part of the game that the plugin's code and comments rely on.
 using System.Collections;
 using System.Collections.Generic;
