@@ -119,8 +119,9 @@ namespace SimpleHQ
                     TournamentService.Start(); break;
                 case "load":
                     if (!requesterIsHost) { ChatUtil.Send("Only the host can load a tournament kit."); break; }
-                    // A missing code is passed as an empty string, so Load must handle it.
-                    TournamentService.Load(parts.Length >= 3 ? parts[2] : ""); break;
+                    // A missing code is passed as an empty string, so Load must handle it. A code
+                    // typed in groups is passed whole.
+                    TournamentService.Load(Join(parts, 2)); break;
                 case "stop":
                 case "end":
                     if (!requesterIsHost) { ChatUtil.Send("Only the host can end tournament mode."); break; }

@@ -556,7 +556,7 @@ namespace SimpleHQ.Core
                      + "\nSwap the item or moon and try again.";
             }
             // The step is Done before saving. A failed save is logged and returns null, and the
-            // answer text is built the same way.
+            // answer says so in place of the file's name.
             Current = Step.Done;
             var path = SaveToFile(kit, _code);
             var sb = new StringBuilder();
@@ -569,8 +569,8 @@ namespace SimpleHQ.Core
             if (HasDecor)
                 sb.Append("With " + DecorText(_decorAll, _decor) + " (back off after the run).\n\n");
             sb.Append(_code + "\n\n");
-            sb.Append("Saved to BepInEx/config/SimpleHQ/kits.txt\n");
-            sb.Append("(open that file to copy the code, then send it on).\n\n");
+            sb.Append(path != null ? "Saved to BepInEx/config/SimpleHQ/kits.txt\n(open that file to copy the code, then send it on).\n\n"
+                : "Couldn't save it to kits.txt (see the log):\ncopy the code from this screen.\n\n");
             sb.Append("To play it: tournament, everyone types /agree,\nthen tournament again and the code.\n");
             return sb.ToString();
         }

@@ -132,8 +132,9 @@ namespace SimpleHQ.Core
             foreach (char c in name) w.Write(c - 32, 7);
 
             var days = kit.days ?? new KitDay[0];
-            // Only the first 31 days are written, matching the 5-bit count.
-            w.Write(Clamp(days.Length, 1, MaxNameLength), 5);
+            // Only the first 31 days are written, matching the 5-bit count. A kit with no days
+            // says 0, so the count always matches the entries below.
+            w.Write(Clamp(days.Length, 0, MaxNameLength), 5);
             foreach (var day in days.Take(MaxNameLength))
             {
                 w.Write(MoonKey(day.moon), MoonKeyBits);

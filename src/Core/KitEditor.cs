@@ -217,6 +217,8 @@ namespace SimpleHQ.Core
                     var unshelled = KitBuilder.NormalizeAt(rest);
                     KitBuilder.SplitShells(unshelled, out var rremove, out var rremoveShells);
                     var rq = Squash(rremove);
+                    // An empty query would match every name, so nothing is taken out.
+                    if (rq.Length == 0) return Summary("Nothing read. Try: shovel 2, remove tzp, weather foggy, code");
                     var kind = KitBuilder.ByKind(rq, StartOfRound.Instance?.allItemsList?.itemsList);
                     if (kind != null) rq = Squash(kind.itemName);
                     // A match at the start of the name wins over one found inside it, so "tzp"
@@ -356,7 +358,7 @@ namespace SimpleHQ.Core
                 Plugin.Logger.LogError("[KitEditor] the new code did not read back: " + readback);
                 return Summary("The new code doesn't read back right: " + readback);
             }
-            KitBuilder.SaveToFile(_kit, code);
+            var path = KitBuilder.SaveToFile(_kit, code);
             // The kit is kept in a local first, because Cancel clears _kit and the report below
             // still needs it.
             var kit = _kit;
@@ -365,7 +367,8 @@ namespace SimpleHQ.Core
             sb.Append("EDIT A KIT CODE\n\n");
             sb.Append($"{kit.name}  ({kit.FormatName}, {kit.days.Length} day(s))\n\n");
             sb.Append(code + "\n\n");
-            sb.Append("Saved to BepInEx/config/SimpleHQ/kits.txt\n(open that file to copy it).\n");
+            sb.Append(path != null ? "Saved to BepInEx/config/SimpleHQ/kits.txt\n(open that file to copy it).\n"
+                : "Couldn't save it to kits.txt (see the log):\ncopy the code from this screen.\n");
             return sb.ToString();
         }
 

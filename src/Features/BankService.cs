@@ -305,9 +305,10 @@ namespace SimpleHQ.Features
                 if (BankStore.Items.Count == 0) { ChatUtil.Send("The bank is empty, so there's nothing to withdraw. /bank deposit all stores the ship's scrap."); return; }
 
                 var start = StartOfRound.Instance;
-                // This counts every grabbable in the scene, not just ship items, so room can come
-                // out smaller than the real free space.
-                var onShip = UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None).Length;
+                // Only what is in the ship room or the elevator counts, as only that is saved; scrap
+                // still on a moon takes no room.
+                var onShip = UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None)
+                    .Count(g => g.isInShipRoom || g.isInElevator);
                 // Room left under the ship's item capacity.
                 var room = start != null ? start.maxShipItemCapacity - onShip : int.MaxValue;
                 if (room <= 0)

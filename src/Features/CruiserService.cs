@@ -169,14 +169,17 @@ internal static class CruiserService
 
             if (despawned + destroyed > 0 && sor != null)
             {
-                // Cleared again here because the magnet can hold a cruiser that this pass did not
-                // target.
-                sor.attachedVehicle = null;
-                sor.isObjectAttachedToMagnet = false;
+                // A kit-only pass leaves the host's own cruiser on the magnet, attached and saved;
+                // otherwise the magnet state and the save's mark are cleared.
+                if (!kitOnly || sor.attachedVehicle == null)
+                {
+                    sor.attachedVehicle = null;
+                    sor.isObjectAttachedToMagnet = false;
+                    ClearSavedVehicle();
+                }
                 // A kit-only pass may leave the host's own cruiser on the magnet, so the magnet is
                 // only switched off when no live cruiser is left.
                 if (!kitOnly || CountLive() == 0) CoroutineRunner.Instance.StartCoroutine(MagnetOffSoon(sor));
-                ClearSavedVehicle();
 
                 Plugin.Logger.LogInfo(
                     $"[Cruiser] removed {despawned} vehicle(s)" +
@@ -308,6 +311,8 @@ internal static class CruiserService
         // Nothing to do unless the kit spawned cruisers. Clients never run this.
         if (!IsHost || _kitCruisers.Count == 0) return;
         int gen = ++_gen;
+        // A removal this bump stops never clears Busy itself, and waiting for orbit is no removal.
+        Busy = false;
         CoroutineRunner.Instance.StartCoroutine(WhenInOrbit(gen));
     }
 

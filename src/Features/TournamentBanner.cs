@@ -19,6 +19,9 @@ namespace SimpleHQ.Features
 
         private static int _showId;
 
+        // The popup's own texts, kept from the first banner until the last one puts them back.
+        private static string[] _saved;
+
         internal static void Register()
         {
             var net = NetworkManager.Singleton;
@@ -74,8 +77,8 @@ namespace SimpleHQ.Features
                 // the header.
                 var header = extras.OrderByDescending(t => t.fontSize).First();
                 // Slot 2 stays null when there is no bonus text field, and HideLater then leaves
-                // that field alone.
-                var saved = new[] { header.text, hud.newProfitQuotaText.text, hud.reachedProfitQuotaBonusText?.text };
+                // that field alone. A banner shown over another keeps the originals already saved.
+                var saved = _saved ??= new[] { header.text, hud.newProfitQuotaText.text, hud.reachedProfitQuotaBonusText?.text };
                 header.text = title;
                 hud.newProfitQuotaText.text = big;
                 if (hud.reachedProfitQuotaBonusText != null) hud.reachedProfitQuotaBonusText.text = line;
@@ -102,6 +105,7 @@ namespace SimpleHQ.Features
             if (hud.newProfitQuotaText != null) hud.newProfitQuotaText.text = saved[1];
             if (hud.reachedProfitQuotaBonusText != null && saved[2] != null)
                 hud.reachedProfitQuotaBonusText.text = saved[2];
+            _saved = null;
         }
     }
 }

@@ -186,9 +186,9 @@ namespace SimpleHQ.Patches
                     // /tournament ... results come back in chat, not on the screen.
                     string[] parts = input.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                     // The load argument is taken from input, not cleaned, so its case and
-                    // punctuation reach the host unchanged.
+                    // punctuation reach the host unchanged, every group of the code.
                     string wire = parts.Length >= 3 && parts[1].ToLowerInvariant() == "load"
-                        ? "tournament load " + parts[2]
+                        ? "tournament load " + string.Join(" ", parts.Skip(2))
                         : cleaned;
                     screenText = SendToHost(wire)
                         ? "\n\n\nTOURNAMENT\n\nSent. The reply shows in chat.\n\n"

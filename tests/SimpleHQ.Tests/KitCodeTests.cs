@@ -206,6 +206,9 @@ namespace SimpleHQ.Tests
             var code = KitCode.Encode(kit);
             Assert.Equal(version, VersionOf(code));
             Assert.Equal(Describe(kit), Describe(Decode(code)));
+            // A kit with no days reads back with none, and what follows them whole.
+            kit.days = new KitDay[0];
+            if (version < 7) Assert.Equal(Describe(kit), Describe(Decode(KitCode.Encode(kit))));
         }
 
         /// <summary>The encoder writes version 5 at the oldest; a version 4 code is that code

@@ -213,6 +213,11 @@ namespace SimpleHQ.Tests
             cruiser.currentDriver = StubWorld.Player("Bob");
             var onLamp = StubWorld.Spawn("Gold bar", 40);
             onLamp.transform.SetParent(StubWorld.Round.SpawnedShipUnlockables[IndexOf("Lamp")].transform, true);
+            // The host's own cruiser, on the magnet and in the save, is no kit's.
+            var own = UnityEngine.Object.Instantiate(StubWorld.Terminal.buyableVehicles[0].vehiclePrefab).GetComponent<VehicleController>();
+            own.NetworkObject.Spawn();
+            StubWorld.Round.attachedVehicle = own;
+            ES3.Save("AttachedVehicleID", 7, StubWorld.Game.currentSaveFileName);
 
             StubWorld.Chat("/tournament end");
             Assert.Contains("HQ: SERIES OVER: 2 run(s), $240 in total.", World.Chat());
@@ -234,7 +239,10 @@ namespace SimpleHQ.Tests
             onLamp.NetworkObject.Despawn(true);
             StubWorld.Wait(12);
             Assert.False(StubWorld.Round.SpawnedShipUnlockables.ContainsKey(IndexOf("Lamp")));
-            Assert.Empty(UnityEngine.Object.FindObjectsOfType<VehicleController>());
+            Assert.Same(own, Assert.Single(UnityEngine.Object.FindObjectsOfType<VehicleController>()));
+            Assert.Same(own, StubWorld.Round.attachedVehicle);
+            Assert.True(StubWorld.Round.isObjectAttachedToMagnet && StubWorld.Round.magnetOn);
+            Assert.Equal(7, ES3.Load("AttachedVehicleID", StubWorld.Game.currentSaveFileName, -1));
             Assert.Null(StubWorld.Join("Carl"));
         }
 
