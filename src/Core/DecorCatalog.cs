@@ -30,11 +30,11 @@ namespace SimpleHQ.Core
         internal static List<KeyValuePair<int, UnlockableItem>> All()
         {
             var list = new List<KeyValuePair<int, UnlockableItem>>();
-            var un = StartOfRound.Instance?.unlockablesList?.unlockables;
-            if (un == null) return list;
+            var unlockables = StartOfRound.Instance?.unlockablesList?.unlockables;
+            if (unlockables == null) return list;
             // The key is the index in the game's full unlockables list, not the index in this
             // filtered list.
-            for (int i = 0; i < un.Count; i++) if (IsDecor(un[i])) list.Add(new KeyValuePair<int, UnlockableItem>(i, un[i]));
+            for (int i = 0; i < unlockables.Count; i++) if (IsDecor(unlockables[i])) list.Add(new KeyValuePair<int, UnlockableItem>(i, unlockables[i]));
             return list;
         }
 

@@ -336,7 +336,7 @@ namespace SimpleHQ.Core
             // A word for what something is beats every name in the game: "shotgun" is
             // the shotgun itself.
             var byKind = ByKind(q, all);
-            var bad = (string)null;
+            string bad = null;
             // An item found by its kind wins over any shop name. The shop list is searched only
             // when the word is not a kind.
             var item = byKind ?? Match(q, stock, query, out bad);
@@ -377,10 +377,10 @@ namespace SimpleHQ.Core
                 var item = Match(squash, Buyable(), query, out var itemBad);
                 if (item == null && itemBad == null)
                 {
-                    var bad = DecorCatalog.Resolve(query, out decorName, out var looksLike);
-                    // A decoration answer is returned only when the word does not look like one.
-                    // When it looks like an item, ResolveItem gives its own result or error.
-                    if (!looksLike)
+                    var bad = DecorCatalog.Resolve(query, out decorName, out var notFound);
+                    // The decoration's answer (its name, or why it was refused) is returned unless no
+                    // decoration matched. Then ResolveItem gives its own result or error.
+                    if (!notFound)
                         return bad;
                     decorName = null;
                 }
@@ -404,8 +404,8 @@ namespace SimpleHQ.Core
             {
                 // New names are capped at 16. A repeated name is accepted and not added again, so
                 // repeats never count toward the cap.
-                if (decor.Count >= 16)
-                    return $"A code names up to {16} decorations; type decor for all of them.";
+                if (decor.Count >= KitCode.MaxDecor)
+                    return $"A code names up to {KitCode.MaxDecor} decorations; type decor for all of them.";
                 decor.Add(name);
             }
             return null;

@@ -7,7 +7,7 @@ namespace SimpleHQ.Core
 {
     /// <summary>
     /// Shareable kit handles. A kit encodes into a short Crockford base32 string: a small
-    /// version header, the order length, rules, the player range, cruiser and suit flags,
+    /// version header, the quota count, rules, the player range, cruiser and suit flags,
     /// decorations, credits, the kit name, the day list (moon, weather, seed), starting
     /// items and a quota schedule, all packed tight and closed by a checksum. Moons and
     /// items travel as stable key IDs that peers map back to names.
@@ -95,8 +95,8 @@ namespace SimpleHQ.Core
             // 6 block.
             int version = sendDecor ? 6 : 5;
             w.Write(version, 4);
-            int hours = Math.Max(0, kit.QuotaCount);
-            w.Write(hours, 5);
+            int quotaCount = Math.Max(0, kit.QuotaCount);
+            w.Write(quotaCount, 5);
             w.Write(kit.hardcore ? 1 : 0, 1);
             w.Write(kit.deathsEndRun ? 1 : 0, 1);
             // A player bound of 0 falls back to kit.players. The result is clamped to 0 to 15 so
@@ -302,9 +302,9 @@ namespace SimpleHQ.Core
                 }
 
                 var kit = new Kit();
-                int hours = r.Read(5);
+                int quotaCount = r.Read(5);
                 // A count of zero gives format "1o". Otherwise the count n gives "nq".
-                kit.format = hours == 0 ? "1o" : $"{hours}q";
+                kit.format = quotaCount == 0 ? "1o" : $"{quotaCount}q";
                 kit.hardcore = r.Read(1) != 0;
                 kit.deathsEndRun = r.Read(1) != 0;
                 kit.minPlayers = r.Read(4);
@@ -530,7 +530,7 @@ namespace SimpleHQ.Core
             var sb = new StringBuilder();
             for (int i = 0; i < code.Length; i++)
             {
-                // A dash goes before every fifth character, for example "ABCDE-FGHIJ-K". Decode
+                // A dash goes after every fifth character, for example "ABCDE-FGHIJ-K". Decode
                 // strips the dashes again.
                 if (i > 0 && i % 5 == 0) sb.Append('-');
                 sb.Append(code[i]);

@@ -39,12 +39,12 @@ namespace SimpleHQ.Core
             {
                 // Null is read as an empty line; an empty line in Editing shows the summary
                 // instead of reaching Edit, where words[0] would throw.
-                var a = (line ?? "").Trim();
-                if (a.Length == 0)
+                var text = (line ?? "").Trim();
+                if (text.Length == 0)
                     return Current == Step.Code
                         ? "EDIT A KIT CODE\n\nType the code, or cancel."
                         : Summary("Nothing typed.");
-                return Current == Step.Code ? TakeCode(a) : Edit(a);
+                return Current == Step.Code ? TakeCode(text) : Edit(text);
             }
             catch (Exception e)
             {
@@ -82,7 +82,7 @@ namespace SimpleHQ.Core
             }
             // Stops collecting once more than 1400 characters have built up without a decode, so
             // bad input can't grow the buffer without end.
-            if (_codeSoFar.Length > 1400)
+            if (_codeSoFar.Length > Patches.TerminalBankPatch.CodeGather)
             {
                 Cancel();
                 return "EDIT A KIT CODE\n\nThat code doesn't check out.\nType tournament edit to start again.";
@@ -204,34 +204,34 @@ namespace SimpleHQ.Core
                 case "remove":
                 case "drop":
                 {
-                    var squared = Squash(rest);
+                    var squashed = Squash(rest);
                     // The checks run from widest to narrowest: cruiser, suits, all decorations,
                     // one decoration, then items. So a query naming a decoration never removes an
                     // item.
-                    if (squared.Contains("cruiser")) { _kit.cruiser = false; return Summary("No cruiser."); }
+                    if (squashed.Contains("cruiser")) { _kit.cruiser = false; return Summary("No cruiser."); }
                     if (KitBuilder.IsSuits(rest)) { _kit.suits = false; return Summary("Suits as the save has them."); }
                     if (DecorCatalog.IsAll(rest)) { _kit.decorAll = false; _kit.decor = null; return Summary("No decorations."); }
-                    var dname = RemoveDecor(rest, out var decorHit);
-                    if (decorHit) return Summary(dname);
-                    var removed = _kit.items ?? new KitItem[0];
-                    var unshelled = KitBuilder.NormalizeAt(rest);
-                    KitBuilder.SplitShells(unshelled, out var rremove, out var rremoveShells);
-                    var rq = Squash(rremove);
+                    var decorNote = RemoveDecor(rest, out var decorHit);
+                    if (decorHit) return Summary(decorNote);
+                    var items = _kit.items ?? new KitItem[0];
+                    var normalized = KitBuilder.NormalizeAt(rest);
+                    KitBuilder.SplitShells(normalized, out var removeName, out var removeShells);
+                    var rq = Squash(removeName);
                     // An empty query would match every name, so nothing is taken out.
                     if (rq.Length == 0) return Summary("Nothing read. Try: shovel 2, remove tzp, weather foggy, code");
                     var kind = KitBuilder.ByKind(rq, StartOfRound.Instance?.allItemsList?.itemsList);
                     if (kind != null) rq = Squash(kind.itemName);
                     // A match at the start of the name wins over one found inside it, so "tzp"
                     // picks the item whose name begins with it before any that only contains it.
-                    // With no @ count, rremoveShells is below 0 and any shell count matches.
-                    var hit = removed.FirstOrDefault(i => Squash(i.item).StartsWith(rq)
-                            && (rremoveShells < 0 || i.shells == rremoveShells))
-                        ?? removed.FirstOrDefault(i => Squash(i.item).Contains(rq)
-                            && (rremoveShells < 0 || i.shells == rremoveShells));
+                    // With no @ count, removeShells is below 0 and any shell count matches.
+                    var hit = items.FirstOrDefault(i => Squash(i.item).StartsWith(rq)
+                            && (removeShells < 0 || i.shells == removeShells))
+                        ?? items.FirstOrDefault(i => Squash(i.item).Contains(rq)
+                            && (removeShells < 0 || i.shells == removeShells));
                     if (hit == null) return Summary($"This kit has no \"{rest}\".");
                     // Only the first match is removed; other entries for the same item with
                     // different shells stay.
-                    _kit.items = removed.Where(i => i != hit).ToArray();
+                    _kit.items = items.Where(i => i != hit).ToArray();
                     return Summary($"Removed {hit.Label}.");
                 }
                 case "add":
@@ -265,10 +265,10 @@ namespace SimpleHQ.Core
                 if (DecorCatalog.IsAll(query))
                 { _kit.decorAll = true; _kit.decor = null; changed.Add("all decorations"); return null; }
                 if (count < 1 || count > 8) return $"{query}: a count from 1 to 8.";
-                var quoted = KitBuilder.SplitShells(query, out var rest, out var wantShells);
-                if (quoted != null) return quoted;
-                var got = KitBuilder.ResolveGear(rest, out var itemName, out var resolvedDecor);
-                if (got != null) return got;
+                var splitErr = KitBuilder.SplitShells(query, out var rest, out var wantShells);
+                if (splitErr != null) return splitErr;
+                var resolveErr = KitBuilder.ResolveGear(rest, out var itemName, out var resolvedDecor);
+                if (resolveErr != null) return resolveErr;
                 if (resolvedDecor != null)
                 {
                     if (_kit.decorAll) { changed.Add(resolvedDecor + " (already: all decorations)"); return null; }
@@ -419,24 +419,24 @@ namespace SimpleHQ.Core
             if (_kit.decorAll)
             {
                 // the list is the whole catalogue: take the named one off it
-                var gone = DecorCatalog.Resolve(q, out var name, out var ambiguous);
+                var problem = DecorCatalog.Resolve(q, out var name, out var notFound);
                 // Returning null when the name is unknown or doesn't resolve lets the caller go on
                 // to try the query as an item.
-                if (gone != null || name == null) return null;
+                if (problem != null || name == null) return null;
                 hit = true;
                 var keep = DecorCatalog.All().Select(kv => kv.Value.unlockableName).Where(n => n != name).ToList();
-                if (keep.Count > 16)
-                    return $"A code names up to {16} decorations, and this game has {keep.Count + 1}: use decor off, then name the ones you want.";
+                if (keep.Count > KitCode.MaxDecor)
+                    return $"A code names up to {KitCode.MaxDecor} decorations, and this game has {keep.Count + 1}: use decor off, then name the ones you want.";
                 _kit.decorAll = false;
                 _kit.decor = keep.ToArray();
                 return $"Removed {name}; the kit now names the other {keep.Count}.";
             }
             var had = _kit.decor ?? new string[0];
-            var gone2 = had.FirstOrDefault(d => Squash(d).StartsWith(q)) ?? had.FirstOrDefault(d => Squash(d).Contains(q));
-            if (gone2 == null) return null;
+            var gone = had.FirstOrDefault(d => Squash(d).StartsWith(q)) ?? had.FirstOrDefault(d => Squash(d).Contains(q));
+            if (gone == null) return null;
             hit = true;
-            _kit.decor = had.Where(d => d != gone2).ToArray();
-            return $"Removed {gone2}.";
+            _kit.decor = had.Where(d => d != gone).ToArray();
+            return $"Removed {gone}.";
         }
 
         /// <summary>
@@ -473,16 +473,16 @@ namespace SimpleHQ.Core
                 if (KitCode.WeatherCode(got.days[di].weather) != KitCode.WeatherCode(kit.days[di].weather))
                     return $"day {di + 1}'s weather reads back as {got.days[di].weather}.";
             }
-            var a = kit.items ?? new KitItem[0];
-            var b = got.items ?? new KitItem[0];
+            var items = kit.items ?? new KitItem[0];
+            var fromCode = got.items ?? new KitItem[0];
             // Items are compared in order, so a decode that reorders them counts as not reading
             // back.
-            if (a.Length != b.Length) return "the items didn't survive.";
-            for (int i = 0; i < a.Length; i++)
+            if (items.Length != fromCode.Length) return "the items didn't survive.";
+            for (int i = 0; i < items.Length; i++)
             {
-                if (Squash(a[i].item) != Squash(b[i].item)) return $"{a[i].item} reads back as {b[i].item}.";
-                if (a[i].count != b[i].count) return $"{a[i].item} reads back as x{b[i].count}.";
-                if (a[i].shells != b[i].shells) return $"{a[i].item}'s shells read back as {b[i].shells}.";
+                if (Squash(items[i].item) != Squash(fromCode[i].item)) return $"{items[i].item} reads back as {fromCode[i].item}.";
+                if (items[i].count != fromCode[i].count) return $"{items[i].item} reads back as x{fromCode[i].count}.";
+                if (items[i].shells != fromCode[i].shells) return $"{items[i].item}'s shells read back as {fromCode[i].shells}.";
             }
             return null;
         }

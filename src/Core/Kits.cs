@@ -20,7 +20,7 @@ public class Kit
     public string weather;
     public int credits;
     public bool cruiser;      // a cruiser aboard
-    public bool suits;        // one of every suit per player
+    public bool suits;        // every suit on the rack
     [NonSerialized] public bool decorAll;       // "decor: all" — spawn the whole catalogue
     [NonSerialized] public string[] decor;      // decorations to hang home, by catalogue name
     public KitItem[] items;
