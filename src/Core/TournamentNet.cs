@@ -94,10 +94,10 @@ internal static class TournamentNet
                 byte what = 1;
                 try { if (reader.TryBeginRead(1)) reader.ReadByte(out what); }
                 catch { what = 1; }
-                // A hello byte equal to 'r' is treated as protocol 14 and also asks the gun state
-                // service to serve this client.
-                bool gunsmith = what == 'r';
-                byte p = gunsmith ? (byte)14 : what;
+                // A hello byte equal to HelloAskGuns is treated as protocol HelloProto and also asks
+                // the gun state service to serve this client.
+                bool asksForGuns = what == GunStateNet.HelloAskGuns;
+                byte p = asksForGuns ? GunStateNet.HelloProto : what;
 
                 // Keep the highest protocol ever reported, so a late hello with a lower byte never
                 // downgrades a client.
@@ -105,7 +105,7 @@ internal static class TournamentNet
                     _proto[sender] = p;
                 if (_haveHQ.Add(sender))
                     Plugin.Logger.LogInfo($"[TournamentNet] client {sender} has SimpleHQ (hello {p}).");
-                if (gunsmith) GunStateNet.OnClientAsked(sender);
+                if (asksForGuns) GunStateNet.OnClientAsked(sender);
             });
             return;
         }
@@ -123,7 +123,7 @@ internal static class TournamentNet
 
                 // Defaults mean the host sent no such field; the quota values
                 // override what the client holds only when they were sent.
-                int levelId = -1, weather = int.MinValue;
+                int levelId = -1, weather = SimpleHQ.Features.TournamentApply.NoWeather;
                 bool leverLocked = false;
                 int quota = -1, fulfilled = -1;
 
@@ -169,8 +169,7 @@ internal static class TournamentNet
 
     private static void SendHello()
     {
-        // 14 == this build's protocol.
-        SendHello(14);
+        SendHello(GunStateNet.HelloProto);
     }
 
     internal static void SendHello(byte what)
@@ -207,26 +206,20 @@ internal static class TournamentNet
                 // Starts at 64 bytes and may grow to 1024, which covers the kit name plus the
                 // extra SimpleHQ fields.
                 using var w = new FastBufferWriter(64, Allocator.Temp, 1024);
-                bool active = TournamentInfo.Active;
-                w.WriteValueSafe(active);
+                w.WriteValueSafe(TournamentInfo.Active);
                 // A null kit name is sent as an empty string so the receiver's string read always
                 // succeeds.
                 w.WriteValueSafe(TournamentInfo.KitName ?? "", false);
                 // The SimpleHQ receiver reads these fields in this order.
                 if (p == "SimpleHQ")
                 {
-                    int levelId = SimpleHQ.Features.TournamentApply.LevelId;
-                    w.WriteValueSafe(levelId);
-                    // The local variables are reused; the order written here must match the
-                    // receiver: level, weather, lever, quota, fulfilled.
-                    levelId = SimpleHQ.Features.TournamentApply.Weather;
-                    w.WriteValueSafe(levelId);
-                    active = SimpleHQ.Features.TournamentApply.LeverLocked;
-                    w.WriteValueSafe(active);
-                    levelId = SimpleHQ.Features.TournamentRun.ProfitQuotaShown;
-                    w.WriteValueSafe(levelId);
-                    levelId = SimpleHQ.Features.TournamentRun.QuotaFulfilledShown;
-                    w.WriteValueSafe(levelId);
+                    // The order written here must match the receiver: level, weather, lever, quota,
+                    // fulfilled.
+                    w.WriteValueSafe(SimpleHQ.Features.TournamentApply.LevelId);
+                    w.WriteValueSafe(SimpleHQ.Features.TournamentApply.Weather);
+                    w.WriteValueSafe(SimpleHQ.Features.TournamentApply.LeverLocked);
+                    w.WriteValueSafe(SimpleHQ.Features.TournamentRun.ProfitQuotaShown);
+                    w.WriteValueSafe(SimpleHQ.Features.TournamentRun.QuotaFulfilledShown);
                 }
                 nm.CustomMessagingManager.SendNamedMessageToAll(
                     Prefix + p, w, NetworkDelivery.Reliable);

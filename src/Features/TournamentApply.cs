@@ -251,17 +251,16 @@ namespace SimpleHQ.Features
                     int cart = terminal.orderedItemsFromTerminal?.Count ?? 0;
                     terminal.orderedItemsFromTerminal?.Clear();
                     // True when a vehicle is either ordered or already loaded in the dropship.
-                    bool cart_v = terminal.orderedVehicleFromTerminal != -1 || terminal.vehicleInDropship;
+                    bool vehicleOrdered = terminal.orderedVehicleFromTerminal != -1 || terminal.vehicleInDropship;
                     terminal.orderedVehicleFromTerminal = -1;
                     terminal.vehicleInDropship = false;
                     terminal.numberOfItemsInDropship = 0;
                     terminal.groupCredits = 0;
                     // All clients see the credits drop to zero straight away.
                     terminal.SyncGroupCreditsClientRpc(0, 0);
-                    // The non-short-circuit | is harmless here; both sides are plain bools.
-                    if (cart > 0 | cart_v)
-                        ChatUtil.Send($"Tournament mode cancelled {cart} ordered item(s){(cart_v ? " and a vehicle" : "")}.", true);
-                    Plugin.Logger.LogInfo($"[TournamentApply] staging: credits 0, cancelled {cart} order(s), vehicle={cart_v}.");
+                    if (cart > 0 || vehicleOrdered)
+                        ChatUtil.Send($"Tournament mode cancelled {cart} ordered item(s){(vehicleOrdered ? " and a vehicle" : "")}.", true);
+                    Plugin.Logger.LogInfo($"[TournamentApply] staging: credits 0, cancelled {cart} order(s), vehicle={vehicleOrdered}.");
                 }
             }
             catch (Exception ex) { Plugin.Logger.LogError($"[TournamentApply.Stage] orders: {ex}"); }
@@ -440,7 +439,7 @@ namespace SimpleHQ.Features
                 if (item == null) continue;
                 // Shells only count for items that save a variable; any other
                 // item's data stays -1.
-                int shells = ki.shells >= 0 && item.saveItemVariable ? Mathf.Clamp(ki.shells, 0, 2) : -1;
+                int shells = ki.shells >= 0 && item.saveItemVariable ? Mathf.Clamp(ki.shells, 0, 2) : ItemSpawner.FreshItem;
                 for (int i = 0; i < ki.count; i++)
                     entries.Add(new BankEntry { Name = item.itemName, ItemId = ItemSpawner.IdOf(item), Value = 0, Data = shells });
             }
@@ -509,16 +508,16 @@ namespace SimpleHQ.Features
         private static void RestoreWeather()
         {
             if (_savedWeather == null) return;
-            var (levelId, o, t, c) = _savedWeather.Value;
+            var (levelId, overrideWeather, overrideType, current) = _savedWeather.Value;
             // Cleared before the bounds check so a snapshot is never restored twice, even when its
             // level is gone.
             _savedWeather = null;
             SelectableLevel[] levels = StartOfRound.Instance?.levels;
             if (levels == null || levelId < 0 || levelId >= levels.Length) return;
             SelectableLevel level = levels[levelId];
-            level.overrideWeather = o;
-            level.overrideWeatherType = t;
-            level.currentWeather = c;
+            level.overrideWeather = overrideWeather;
+            level.overrideWeatherType = overrideType;
+            level.currentWeather = current;
             RefreshScreens();
         }
 

@@ -29,7 +29,7 @@ namespace SimpleHQ.Features
         private static bool _resultsPosted;
         private static bool _nextIsCompanyDay;
         private static bool _companyDayEnded;
-        private static bool _pendingNextQuota;   // met day, next day not routed yet
+        private static bool _pendingNextQuota;   // quota met, the next one starts in OnDayPassed
         // Set when the crew is wiped out (NoteWipe), read when the day ends.
         private static bool _wipedThisDay;
         // A death ended the run during a day.
@@ -251,8 +251,8 @@ namespace SimpleHQ.Features
                     // Unsold scrap still aboard (kept weapons aside) goes back into the bank.
                     var aboard = TournamentCleanup.Aboard().Where(
                         o => !_kept.ContainsKey(o.NetworkObjectId) && !TournamentCleanup.Keepable(o)).ToList();
-                    TournamentCleanup.CollectScrap(aboard, out var fromBank, out var loose);
-                    var all = loose.Concat(fromBank).ToList();
+                    TournamentCleanup.CollectScrap(aboard, out var scoring, out var counted);
+                    var all = counted.Concat(scoring).ToList();
                     // Only scrap with a positive value is despawned. Other items aboard stay on
                     // the ship.
                     TournamentCleanup.Remove(aboard.Where(o => o.itemProperties.isScrap && o.scrapValue > 0).ToList());
@@ -309,11 +309,11 @@ namespace SimpleHQ.Features
                                     $"#{w.NetworkObjectId} ${w.scrapValue}")));
                         }
                     }
-                    TournamentCleanup.CollectScrap(aboard, out var fromBank, out var loose);
-                    // Only fromBank entries add to the day's value and count. Loose entries go
+                    TournamentCleanup.CollectScrap(aboard, out var scoring, out var counted);
+                    // Only scoring entries add to the day's value and count. Counted entries go
                     // into the bank below but score nothing.
-                    value = fromBank.Sum(e => e.Value);
-                    count = fromBank.Count;
+                    value = scoring.Sum(e => e.Value);
+                    count = scoring.Count;
                     RunTotal += value;
                     QuotaBanked += value;
 
@@ -322,7 +322,7 @@ namespace SimpleHQ.Features
                     bool hauled = _kit.DayEndsLikeOneOff;
                     TournamentCleanup.Remove(hauled ? aboard
                         : aboard.Where(oo => oo.itemProperties.isScrap && oo.scrapValue > 0).ToList());
-                    AddToBank(fromBank.Concat(loose).ToList());
+                    AddToBank(scoring.Concat(counted).ToList());
                     if (_kit.Circuit) _dayResults.Add((_kit.DayName(DaysDone), _kit.days[DaysDone].moon, value, count, false));
 
                     ChatUtil.Send($"{label} over: {count} scrap brought back, ${value}. " +
@@ -454,10 +454,10 @@ namespace SimpleHQ.Features
                     // play.
                     var d = _kit.days[DaysDone];                 // bumped by OnDayEnding
                     TournamentApply.ApplyCircuitDay(_kit, DaysDone);
-                    TournamentApply.TryParseWeather(d.weather, out int wx);
+                    TournamentApply.TryParseWeather(d.weather, out int weather);
                     string day = _kit.DayName(DaysDone);
                     ChatUtil.Send($"Day {DaysDone + 1} of {_kit.DaysNeeded}: {day}. Routing to {d.moon} " +
-                                  $"({TournamentApply.WeatherName(wx)} weather).", broadcast: true);
+                                  $"({TournamentApply.WeatherName(weather)} weather).", broadcast: true);
                     // The kit line goes out after the routing line, so the crew reads where they
                     // are going before what they carry.
                     ChatUtil.Send(CircuitKitLine(DaysDone), broadcast: true);
@@ -468,9 +468,9 @@ namespace SimpleHQ.Features
                 {
                     var d = _kit.days[DaysDone];                 // bumped by OnDayEnding
                     TournamentApply.ApplyDay(d, -1);
-                    TournamentApply.TryParseWeather(d.weather, out int wx);
+                    TournamentApply.TryParseWeather(d.weather, out int weather);
                     ChatUtil.Send($"Day {DaysDone + 1} of {_kit.DaysNeeded}: routing to {d.moon} " +
-                                  $"({TournamentApply.WeatherName(wx)} weather).", broadcast: true);
+                                  $"({TournamentApply.WeatherName(weather)} weather).", broadcast: true);
                 }
                 // Every branch publishes, including the one where the run is over, so clients see
                 // the run's end and the new day.
@@ -643,10 +643,10 @@ namespace SimpleHQ.Features
         {
             // Only run entries still present in the shared store are respawned. Entries already
             // removed from the store are skipped.
-            var onCards = _runBank.Where(e => BankStore.Items.Contains(e)).ToList();
-            if (onCards.Count == 0) return 0;
+            var stillInStore = _runBank.Where(e => BankStore.Items.Contains(e)).ToList();
+            if (stillInStore.Count == 0) return 0;
             var spawned = new List<NetworkObject>();
-            var withdrawn = ItemSpawner.SpawnOnShip(onCards, null, spawnedObjects: spawned);
+            var withdrawn = ItemSpawner.SpawnOnShip(stillInStore, null, spawnedObjects: spawned);
             // Only what actually spawned is struck from the store and the run bank. Anything that
             // failed to spawn stays banked.
             BankStore.Remove(withdrawn);

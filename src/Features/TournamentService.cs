@@ -109,7 +109,6 @@ namespace SimpleHQ.Features
         // uses this to tell a code from a moon name.
         internal static bool CanDecode(string code)
         {
-            string _;
             // Uses the same lookup tables as Load, so a text accepted here decodes the same way
             // there.
             return Core.KitCode.Decode(code, TournamentApply.MoonNameByKey, TournamentApply.ItemNameByKey, Core.DecorCatalog.NameByKey, out _) != null;
@@ -242,7 +241,7 @@ namespace SimpleHQ.Features
             string was = _active != null ? _active.name : null;
             // The summary is posted before Reset, which drops the circuit progress it reports.
             TournamentRun.PostSeries();          // the series summary
-            TournamentApply.Revert();            // put the standard loadout and tool set back
+            TournamentApply.Revert();            // drop the kit's seed, weather and locks
             Features.SuitService.Revert("the tournament ended");
             Features.DecorService.Revert("the tournament ended");
             Reset();

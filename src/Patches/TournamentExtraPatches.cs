@@ -63,8 +63,8 @@ namespace SimpleHQ.Patches
             try
             {
                 // Below 0 means no route is locked.
-                int kitFirst = TournamentApply.LockedLevelId;
-                if (__result == null || kitFirst < 0 || !TournamentNet.ActiveHere) return;
+                int lockedLevelId = TournamentApply.LockedLevelId;
+                if (__result == null || lockedLevelId < 0 || !TournamentNet.ActiveHere) return;
                 // buyRerouteToMoon -2 marks a route confirmation page, whose moon is in
                 // displayPlanetInfo; other negatives aren't routes.
                 int target = __result.buyRerouteToMoon >= 0 ? __result.buyRerouteToMoon
@@ -80,9 +80,9 @@ namespace SimpleHQ.Patches
                 }
                 var levels = StartOfRound.Instance?.levels;
                 // An out-of-range id falls back to plain words instead of throwing.
-                string where = levels != null && kitFirst < levels.Length ? TournamentApply.ShortName(levels[kitFirst].PlanetName) : "the kit's moon";
+                string where = levels != null && lockedLevelId < levels.Length ? TournamentApply.ShortName(levels[lockedLevelId].PlanetName) : "the kit's moon";
                 // Routing to the kit's own moon gets a friendly note rather than the lock message.
-                _node.displayText = target == kitFirst
+                _node.displayText = target == lockedLevelId
                     ? "\n\n\nTOURNAMENT\n\nThe ship is already routed to " + where + ",\nfree. No need to route.\n\n"
                     : "\n\n\nTOURNAMENT\n\nRouting is locked to " + where + " for this run.\n\n";
                 __result = _node;
