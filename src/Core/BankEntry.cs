@@ -12,7 +12,7 @@ namespace SimpleHQ.Core
         /// -1 stands for no id.
         /// </summary>
         internal int ItemId = -1;
-        // One small per-item integer, meaning whatever the depositing mod decides.
+        // The item's own save data (GetItemDataToSave), loaded back when it spawns; FreshItem loads none.
         internal int Data;
     }
 }

@@ -62,7 +62,7 @@ namespace SimpleHQ.Core
             {
                 NetworkManager nm = NetworkManager.Singleton;
                 if (nm == null || !nm.IsHost) return;
-                List<BankGroup> now = BankStore.Items.GroupBy(e => e.Name)
+                List<BankGroup> groups = BankStore.Items.GroupBy(e => e.Name)
                     .Select(g => new BankGroup { Name = g.Key, Count = g.Count(), Value = g.Sum(e => e.Value) })
                     .OrderByDescending(g => g.Value).ToList();
                 // The host fills its own fields before the early return below, so a solo host
@@ -71,34 +71,30 @@ namespace SimpleHQ.Core
                 Locked = BankGate.IsLocked(out string _);
                 Total = BankStore.Total;
                 Count = BankStore.Items.Count;
-                Groups = now;
+                Groups = groups;
                 HostHasSimpleSell = Chainloader.PluginInfos.ContainsKey("local.simplesell");
 
                 if (nm.ConnectedClientsIds.Count <= 1) return;          // just us, no one to send to
                 // Starts at 1 KB and can grow to 1 MB, enough for long group lists.
                 using (var writer = new FastBufferWriter(1024, Allocator.Temp, 1 << 20))
                 {
-                    bool lockedVal = Locked;
                     // The field order here must match OnBank's reads exactly: locked, total,
                     // count, group count, then name/count/value per group, then the flag.
-                    writer.WriteValueSafe(in lockedVal);
-                    int total = Total, count = Count, gcount = now.Count;
-                    writer.WriteValueSafe(in total);
-                    writer.WriteValueSafe(in count);
-                    writer.WriteValueSafe(in gcount);
-                    foreach (BankGroup g in now)
+                    writer.WriteValueSafe(Locked);
+                    writer.WriteValueSafe(Total);
+                    writer.WriteValueSafe(Count);
+                    writer.WriteValueSafe(groups.Count);
+                    foreach (BankGroup g in groups)
                     {
                         // Null names go out as empty strings so the write can't fail on them.
                         string name = g.Name ?? "";
                         writer.WriteValueSafe(name);
-                        int gC = g.Count, gV = g.Value;
-                        writer.WriteValueSafe(in gC);
-                        writer.WriteValueSafe(in gV);
+                        writer.WriteValueSafe(g.Count);
+                        writer.WriteValueSafe(g.Value);
                     }
-                    bool hostSS = HostHasSimpleSell;
                     // Appended last so that a reader stopping before it still reads every earlier
                     // field the same way.
-                    writer.WriteValueSafe(in hostSS);   // trailing; readers treat a missing tail as false
+                    writer.WriteValueSafe(HostHasSimpleSell);   // trailing; readers treat a missing tail as false
                     nm.CustomMessagingManager.SendNamedMessageToAll(BankMsg, writer, NetworkDelivery.ReliableFragmentedSequenced);
                 }
             }

@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace SimpleHQ.Core
 {
-    // Pick which stored items to withdraw to cover a scrap target, instead of taking them in the order
+    // Pick which items to deposit or sell to cover a scrap target, instead of taking them in the order
     // they're listed. This finds a subset whose total value is the smallest sum at or above the
     // target: a subset-sum knapsack over the per-item values.
     //
@@ -19,7 +19,7 @@ namespace SimpleHQ.Core
         internal static List<T> ClosestAtOrAbove<T>(IList<T> items, Func<T, int> valueOf, int target)
         {
             var chosen = new List<T>();
-            // A target of 0 or less needs no items, so nothing is withdrawn.
+            // A target of 0 or less needs no items, so nothing is chosen.
             if (target <= 0) return chosen;
             // A subset sum that first reaches the target can overshoot it by at most the largest
             // single value, so target + maxValue is always enough room.

@@ -55,7 +55,7 @@ namespace SimpleHQ.Core
         /// <summary>How we know which save we are sitting in, or null from the menu.</summary>
         internal static string CurrentSaveName => GameNetworkManager.Instance?.currentSaveFileName;
 
-        // --- edits (idempotent) ---------------------------------------------
+        // --- edits -----------------------------------------------------------
         // Removal is by reference, so removing the same entries twice removes
         // nothing the second time.
 
@@ -193,35 +193,35 @@ namespace SimpleHQ.Core
                 // Only when every ship item is scrap do the ids line up with the values.
                 if (vals.Length == 0 || scrap.Count != vals.Length) return;
                 // Multiset of the ship's scrap, as (id, value).
-                var _ship = new Dictionary<(int, int), int>();
+                var shipScrap = new Dictionary<(int, int), int>();
                 for (int i = 0; i < vals.Length; i++)
                 {
                     var k = (scrap[i], vals[i]);
-                    _ship[k] = _ship.TryGetValue(k, out var c) ? c + 1 : 1;
+                    shipScrap[k] = shipScrap.TryGetValue(k, out var c) ? c + 1 : 1;
                 }
                 // Count the newest bank entries that match the ship's scrap.
-                int _remove = 0;
+                int removeCount = 0;
                 // Walks from the newest entry and stops at the first that isn't on the ship, so
                 // only an unbroken tail is removed. With a bank ending A, B, C and a ship holding
                 // B and C, the walk takes C and B, stops at A, and the count of 2 is left alone.
-                for (int _i = Items.Count - 1; _i >= 0; _i--)
+                for (int i = Items.Count - 1; i >= 0; i--)
                 {
-                    var e = Items[_i];
+                    var e = Items[i];
                     var k = (e.ItemId, e.Value);
                     // A negative item id can never match ship scrap, so it ends the walk.
-                    if (e.ItemId < 0 || !_ship.TryGetValue(k, out var c) || c == 0) break;
-                    _ship[k] = c - 1;
-                    _remove++;
+                    if (e.ItemId < 0 || !shipScrap.TryGetValue(k, out var c) || c == 0) break;
+                    shipScrap[k] = c - 1;
+                    removeCount++;
                 }
                 // Under three matches could be chance, so the bank keeps them and only a log line
                 // is written.
-                if (_remove < 3) { if (_remove > 0) Plugin.Logger.LogInfo($"[Bank] {_remove} banked item(s) look like ship scrap in the save; too few to be the 0.4.16 double count, left alone"); return; }
-                var _taken = Items.GetRange(Items.Count - _remove, _remove);
+                if (removeCount < 3) { if (removeCount > 0) Plugin.Logger.LogInfo($"[Bank] {removeCount} banked item(s) look like ship scrap in the save; too few to be the 0.4.16 double count, left alone"); return; }
+                var taken = Items.GetRange(Items.Count - removeCount, removeCount);
                 // The healed count and value are set only here, and stay 0 whenever the check
                 // returns early.
-                HealedCount = _remove; HealedValue = _taken.Sum(e => e.Value);
-                Items.RemoveRange(Items.Count - _remove, _remove);
-                Plugin.Logger.LogWarning($"[Bank] the last {_remove} banked item(s) (${HealedValue}) are still on the ship in {save} " +
+                HealedCount = removeCount; HealedValue = taken.Sum(e => e.Value);
+                Items.RemoveRange(Items.Count - removeCount, removeCount);
+                Plugin.Logger.LogWarning($"[Bank] the last {removeCount} banked item(s) (${HealedValue}) are still on the ship in {save} " +
                     "(SimpleHQ 0.4.16 saved the ship before the deposit was gone). They stay on the ship and are taken out of the bank, " +
                     "so they aren't counted twice.");
             }
@@ -234,13 +234,13 @@ namespace SimpleHQ.Core
         {
             try
             {
-                var a = ES3.Load<int[]>("shipGrabbableItemIDs", save, new int[0]) ?? new int[0];
-                var v = ES3.Load<int[]>("shipScrapValues", save, new int[0]) ?? new int[0];
-                int c = ES3.Load<int>("GroupCredits", save, -1);
-                int s = 0; foreach (var x in v) s += x;
+                var ids = ES3.Load<int[]>("shipGrabbableItemIDs", save, new int[0]) ?? new int[0];
+                var vals = ES3.Load<int[]>("shipScrapValues", save, new int[0]) ?? new int[0];
+                int credits = ES3.Load<int>("GroupCredits", save, -1);
+                int sum = 0; foreach (var x in vals) sum += x;
                 // For example, ids of length 5, values 10 and 20, and 300 credits give
                 // "ship=5|30|300". Missing credits show as -1.
-                return $"ship={a.Length}|{s}|{c}";
+                return $"ship={ids.Length}|{sum}|{credits}";
             }
             catch (Exception e) { Plugin.Logger.LogWarning($"[Bank] couldn't read the save's ship contents: {e.Message}"); return null; }
         }
@@ -280,23 +280,23 @@ namespace SimpleHQ.Core
                 if (!quiet) Plugin.Logger.LogInfo($"[Bank] {Path.GetFileName(file)} belongs to bank id {fileId}, this save is {(string.IsNullOrEmpty(saveId) ? "unstamped" : saveId)}: ignored");
                 return false;
             }
-            var have = lines.FirstOrDefault(l => l.StartsWith("ship="));
+            var fileShip = lines.FirstOrDefault(l => l.StartsWith("ship="));
             if (adopting)
             {
                 // Adoption needs a ship stamp, and a save with an id adopts only a
                 // bank that carries one.
-                if (have == null || (!string.IsNullOrEmpty(saveId) && fileId == null)) return false;
+                if (fileShip == null || (!string.IsNullOrEmpty(saveId) && fileId == null)) return false;
             }
             // A bank written when the ship held something else belongs to a state
             // of the save that no longer exists.
             var shipStamp = ShipStamp(saveName);
             // If either stamp is missing, the ship check is skipped and the bank loads.
-            if (have != null && shipStamp != null && have != shipStamp)
+            if (fileShip != null && shipStamp != null && fileShip != shipStamp)
             {
                 // A mismatch during adoption only skips that file. RolledBack is set only for the
                 // save's own bank.
                 if (adopting) return false;
-                Plugin.Logger.LogWarning($"[Bank] {Path.GetFileName(file)} was written when the ship held {have}, " +
+                Plugin.Logger.LogWarning($"[Bank] {Path.GetFileName(file)} was written when the ship held {fileShip}, " +
                     $"but this save holds {shipStamp}: the save has been rolled back, so the bank is NOT loaded.");
                 RolledBack = true;
                 return false;
@@ -366,11 +366,11 @@ namespace SimpleHQ.Core
                 }
                 // Write-then-swap, so the bank file keeps its old contents until the
                 // new ones are written in full.
-                var direct = file + ".tmp";
-                File.WriteAllLines(direct, lines);
+                var temp = file + ".tmp";
+                File.WriteAllLines(temp, lines);
                 // File.Replace needs an existing target, and File.Move needs an absent one.
-                if (File.Exists(file)) File.Replace(direct, file, null);
-                else File.Move(direct, file);
+                if (File.Exists(file)) File.Replace(temp, file, null);
+                else File.Move(temp, file);
                 // Later commits in this session overwrite this file without setting it aside.
                 _owned = file;
                 Plugin.Logger.LogInfo($"[Bank] saved {Items.Count} item(s), ${Total} with {name}");

@@ -28,12 +28,12 @@ namespace SimpleHQ.Core
         {
             try
             {
-                var h = HUDManager.Instance;
-                if (h == null) return;
+                var hud = HUDManager.Instance;
+                if (hud == null) return;
                 // History and visible text are cleared separately; leaving out either one leaves
                 // stale chat.
-                h.ChatMessageHistory?.Clear();
-                if (h.chatText != null) h.chatText.text = "";
+                hud.ChatMessageHistory?.Clear();
+                if (hud.chatText != null) hud.chatText.text = "";
                 Plugin.Logger.LogInfo("[ChatClear] chat cleared.");
             }
             catch (Exception e) { Plugin.Logger.LogError($"[ChatClear.Local] {e}"); }
@@ -52,7 +52,7 @@ namespace SimpleHQ.Core
                 // The Temp allocation is freed when the using scope ends, after the send.
                 using var w = new FastBufferWriter(4, Unity.Collections.Allocator.Temp);
                 // The capacity of 4 leaves room for this single byte.
-                w.WriteByteSafe((byte)1);
+                w.WriteByteSafe(1);
                 nm.CustomMessagingManager.SendNamedMessageToAll(ClearMsg, w, NetworkDelivery.Reliable);
             }
             catch (Exception e) { Plugin.Logger.LogError($"[ChatClear.Everyone] {e}"); }

@@ -33,12 +33,12 @@ namespace SimpleHQ.Features
                 }
 
                 List<GrabbableObject> chosen;
-                var arg1 = arg.Trim().ToLowerInvariant();
-                if (arg1 == "all")
+                var choice = arg.Trim().ToLowerInvariant();
+                if (choice == "all")
                 {
                     chosen = eligible;
                 }
-                else if (int.TryParse(arg1.TrimStart('$'), out var amount))
+                else if (int.TryParse(choice.TrimStart('$'), out var amount))
                 {
                     if (amount <= 0) { ChatUtil.Send("Amount must be above 0."); return; }
                     var total = eligible.Sum(o => o.scrapValue);
@@ -70,8 +70,8 @@ namespace SimpleHQ.Features
             catch (Exception ex) { Plugin.Logger.LogError($"[BankService.Deposit] {ex}"); }
         }
 
-        // Adds the chosen items to the bank (at their current scrap value), then despawns
-        // them. Does not touch company credits, which is what /bank sell is for.
+        // Despawns the chosen items and adds them to the bank (at their current scrap value).
+        // Does not touch company credits, which is what /bank sell is for.
         private static List<BankEntry> Bank(List<GrabbableObject> chosen)
         {
             var entries = new List<BankEntry>();
@@ -112,10 +112,10 @@ namespace SimpleHQ.Features
 
         internal static void SetAuto(string arg, string who)
         {
-            var a = (arg ?? "").Trim().ToLowerInvariant();
-            if (a == "on" || a == "off")
+            var choice = (arg ?? "").Trim().ToLowerInvariant();
+            if (choice == "on" || choice == "off")
             {
-                ModConfig.AutoDeposit.Value = a == "on";
+                ModConfig.AutoDeposit.Value = choice == "on";
                 var by = string.IsNullOrEmpty(who) ? "" : $" ({who})";
                 ChatUtil.Send(ModConfig.AutoDeposit.Value
                     ? $"Auto deposit ON{by}: scrap on the ship goes into the bank at the end of each day."
@@ -273,8 +273,8 @@ namespace SimpleHQ.Features
 
                 // Most valuable first when taking a count.
                 var chosen = matches.OrderByDescending(e => e.Value).Take(count).ToList();
-                var who_ = requester ?? GameNetworkManager.Instance?.localPlayerController;
-                var withdrawn = ItemSpawner.SpawnOnShip(chosen, who_, null, null);
+                var near = requester ?? GameNetworkManager.Instance?.localPlayerController;
+                var withdrawn = ItemSpawner.SpawnOnShip(chosen, near, null, null);
                 if (withdrawn.Count == 0)
                 {
                     ChatUtil.Send($"Couldn't spawn {names[0]}. It stays in the bank.");
@@ -330,15 +330,15 @@ namespace SimpleHQ.Features
                 var spots = ItemSpawner.DoorwaySpots(chosen.Count);
                 // A player is only passed when there are no doorway spots, so the spawner falls
                 // back to placing items at that player.
-                var who_ = spots.Count == 0 ? GameNetworkManager.Instance?.localPlayerController : null;
+                var near = spots.Count == 0 ? GameNetworkManager.Instance?.localPlayerController : null;
                 var withdrawn = new List<BankEntry>();
                 for (var off = 0; off < chosen.Count; off += TossBatch)
                 {
                     var batch = chosen.GetRange(off, Mathf.Min(TossBatch, chosen.Count - off));
                     // Spot indices continue across batches (off + k), so batch two starts on the
                     // spot after batch one ended instead of restarting at spot 0.
-                    var ps = spots.Count == 0 ? null : Enumerable.Range(off, batch.Count).Select(k => spots[k % spots.Count]).ToList();
-                    withdrawn.AddRange(ItemSpawner.SpawnOnShip(batch, who_, null, ps));
+                    var positions = spots.Count == 0 ? null : Enumerable.Range(off, batch.Count).Select(k => spots[k % spots.Count]).ToList();
+                    withdrawn.AddRange(ItemSpawner.SpawnOnShip(batch, near, null, positions));
                 }
                 // Only entries that actually spawned are removed, so anything that failed stays
                 // banked.
@@ -396,13 +396,13 @@ namespace SimpleHQ.Features
                 // The rate is floored at 0.01 so the division below cannot blow up to infinity on
                 // a rate of zero.
                 var rate = Mathf.Max(0.01f, StartOfRound.Instance.companyBuyingRate);
-                var arg1 = (arg ?? "").Trim().ToLowerInvariant();
+                var choice = (arg ?? "").Trim().ToLowerInvariant();
                 List<BankEntry> toSell;
-                if (arg1 == "all")
+                if (choice == "all")
                 {
                     toSell = BankStore.Items.ToList();
                 }
-                else if (arg1 == "quota" || arg1 == "q")
+                else if (choice == "quota" || choice == "q")
                 {
                     // Clamped at 0 so an already exceeded quota reads as met rather than negative.
                     var needed = Mathf.Max(0, TimeOfDay.Instance.profitQuota - TimeOfDay.Instance.quotaFulfilled);
@@ -422,7 +422,7 @@ namespace SimpleHQ.Features
                         ? BankStore.Items.ToList()
                         : BankSelect.ClosestAtOrAbove(BankStore.Items, e => e.Value, goal);
                 }
-                else if (int.TryParse(arg1.TrimStart('$'), out var amount) && amount > 0)
+                else if (int.TryParse(choice.TrimStart('$'), out var amount) && amount > 0)
                 {
                     var goal = Mathf.CeilToInt(amount / rate);
                     var total = BankStore.Total;
@@ -446,8 +446,8 @@ namespace SimpleHQ.Features
                 var rawTotal = toSell.Sum(e => e.Value);
                 // The unfloored rate is used for the payout and the RPC, so the credits match what
                 // the desk itself would show.
-                var rate2 = StartOfRound.Instance.companyBuyingRate;
-                var profit = (int)(rawTotal * rate2);
+                var buyingRate = StartOfRound.Instance.companyBuyingRate;
+                var profit = (int)(rawTotal * buyingRate);
                 var terminal = UnityEngine.Object.FindObjectOfType<Terminal>();
 
                 // Remove from the bank before the sale animation starts. Credits and the
@@ -461,12 +461,12 @@ namespace SimpleHQ.Features
                 // Credits are added on the host first, and the new total is passed to clients in
                 // the RPC.
                 terminal.groupCredits += profit;
-                desk.SellItemsClientRpc(profit, terminal.groupCredits, toSell.Count, rate2);
+                desk.SellItemsClientRpc(profit, terminal.groupCredits, toSell.Count, buyingRate);
                 desk.SellAndDisplayItemProfits(profit, terminal.groupCredits);
                 BankNet.Publish();
 
-                var who_ = string.IsNullOrEmpty(who) ? "Sold" : who + " sold";
-                ChatUtil.Send($"{who_} {toSell.Count} banked item(s) (${rawTotal}) for ${profit}. " +
+                var tag = string.IsNullOrEmpty(who) ? "Sold" : who + " sold";
+                ChatUtil.Send($"{tag} {toSell.Count} banked item(s) (${rawTotal}) for ${profit}. " +
                               $"Bank: {BankStore.Items.Count} item(s), ${BankStore.Total}.", true);
                 Plugin.Logger.LogInfo($"[Bank] {who ?? "host"} sold {toSell.Count} item(s) raw ${rawTotal} profit ${profit} ({arg})");
             }

@@ -10,11 +10,11 @@ namespace SimpleHQ.Patches
         internal static string Strip(string chatMessage)
         {
             if (string.IsNullOrEmpty(chatMessage)) return null;
-            string cmd = ModConfig.CommandPrefix.Value;
+            string prefix = ModConfig.CommandPrefix.Value;
             string alt = ModConfig.AltCommandPrefix.Value;
             // The main prefix is tried first; the text after either prefix is trimmed, so "/ bank"
             // gives "bank".
-            if (!string.IsNullOrEmpty(cmd) && chatMessage.StartsWith(cmd)) return chatMessage.Substring(cmd.Length).Trim();
+            if (!string.IsNullOrEmpty(prefix) && chatMessage.StartsWith(prefix)) return chatMessage.Substring(prefix.Length).Trim();
             if (!string.IsNullOrEmpty(alt) && chatMessage.StartsWith(alt)) return chatMessage.Substring(alt.Length).Trim();
             return null;
         }
@@ -83,11 +83,11 @@ namespace SimpleHQ.Patches
                 // Avoids handling the host's own command twice, since HostChatPatch already ran
                 // it.
                 if (CommandRouter.IsSenderTheHost(playerId)) return true; // local-session client: host path
-                var sp = StartOfRound.Instance;
+                var sor = StartOfRound.Instance;
                 // The id is checked against the player array before indexing; an out-of-range id
                 // passes through as chat.
-                if (sp == null || sp.allPlayerScripts == null || playerId < 0 || playerId >= sp.allPlayerScripts.Length) return true;
-                var requester = sp.allPlayerScripts[playerId];
+                if (sor == null || sor.allPlayerScripts == null || playerId < 0 || playerId >= sor.allPlayerScripts.Length) return true;
+                var requester = sor.allPlayerScripts[playerId];
                 if (requester == null || !requester.isPlayerControlled) return true;
                 // Set only around Route and reset in finally, so an error cannot leave every later
                 // reply broadcast.
