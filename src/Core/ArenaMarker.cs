@@ -11,7 +11,7 @@ namespace SimpleHQ.Core
     internal static class ArenaMarker
     {
         internal static string Folder { get { return Path.Combine(Application.persistentDataPath, "SimpleHQ"); } }
-        // The save's prefix, so /arena can name the exact file to drop in.
+        // The save's name, so Refusal can name the exact marker file.
         internal static string CurrentSaveName { get { return GameNetworkManager.Instance?.currentSaveFileName; } }
         internal static string PathFor(string saveName) { return Path.Combine(Folder, saveName + ".arena.txt"); }
 

@@ -126,20 +126,14 @@ namespace SimpleHQ.Core
                 using (var w = new FastBufferWriter(16 + guns.Count * 16, Allocator.Temp))
                 {
                     w.WriteValueSafe(force);
-                    // n holds the gun count here and is reused for each gun's shell count below.
-                    // The count has already been written by then.
-                    int n = guns.Count;
-                    w.WriteValueSafe(n);
+                    w.WriteValueSafe(guns.Count);
                     foreach (ShotgunItem g in guns)
                     {
-                        ulong id = g.NetworkObjectId;
-                        w.WriteValueSafe(id);
+                        w.WriteValueSafe(g.NetworkObjectId);
                         // Shells are clamped to 0..2 before sending, and again on receipt, so a
                         // bad value never reaches a gun.
-                        n = Mathf.Clamp(g.shellsLoaded, 0, 2);
-                        w.WriteValueSafe(n);
-                        bool safety = g.safetyOn;
-                        w.WriteValueSafe(safety);
+                        w.WriteValueSafe(Mathf.Clamp(g.shellsLoaded, 0, 2));
+                        w.WriteValueSafe(g.safetyOn);
                     }
                     if (to.HasValue) nm.CustomMessagingManager.SendNamedMessage(Msg, to.Value, w);
                     else nm.CustomMessagingManager.SendNamedMessageToAll(Msg, w);

@@ -261,11 +261,9 @@ internal static class ItemPlaceNet
 
             using var writer = new FastBufferWriter(8 + placements.Count * 24, Allocator.Temp);
 
-            int count = placements.Count;
-            writer.WriteValueSafe(in count);
-            foreach (Placement item in placements)
+            writer.WriteValueSafe(placements.Count);
+            foreach (Placement p in placements)
             {
-                Placement p = item;
                 writer.WriteValueSafe(in p.Id);
                 writer.WriteValueSafe(in p.Local);
                 writer.WriteValueSafe(in p.YRot);
@@ -441,7 +439,7 @@ internal static class ItemPlaceNet
 
                 int scrap = old.scrapValue;
                 int saved = ItemSpawner.SaveDataOf(old);
-                bool isScrap = properties.saveItemVariable;
+                bool savesData = properties.saveItemVariable;
                 Vector3 at = old.transform.position;
                 ulong retiring = old.NetworkObjectId;
 
@@ -472,7 +470,7 @@ internal static class ItemPlaceNet
                     clone.SetScrapValue(scrap);
                 }
 
-                if (isScrap)
+                if (savesData)
                 {
                     clone.LoadItemSaveData(saved);
                 }
@@ -516,34 +514,27 @@ internal static class ItemPlaceNet
             using var writer = new FastBufferWriter(32 + (missing.Count + ok.Count) * 8, Allocator.Temp);
 
             // Placed or held, then the missing count: what older hosts read.
-            int result = placed + held;
-            writer.WriteValueSafe(in result);
-            result = missing.Count;
-            writer.WriteValueSafe(in result);
+            writer.WriteValueSafe(placed + held);
+            writer.WriteValueSafe(missing.Count);
 
             // Everything from here on is the extended part.
             bool hasMissingList = true;
             writer.WriteValueSafe(in hasMissingList);
             writer.WriteValueSafe(in seq);
             writer.WriteValueSafe(in held);
-            result = missing.Count;
-            writer.WriteValueSafe(in result);
+            writer.WriteValueSafe(missing.Count);
             foreach (ulong id in missing)
             {
-                ulong item = id;
-                writer.WriteValueSafe(in item);
+                writer.WriteValueSafe(in id);
             }
             // Which items arrived, so the host stops repeating them.
-            result = ok.Count;
-            writer.WriteValueSafe(in result);
+            writer.WriteValueSafe(ok.Count);
             foreach (ulong id in ok)
             {
-                ulong item = id;
-                writer.WriteValueSafe(in item);
+                writer.WriteValueSafe(in id);
             }
 
-            // Server client id is always 0.
-            manager.CustomMessagingManager.SendNamedMessage(AckMsg, 0UL, writer, NetworkDelivery.ReliableFragmentedSequenced);
+            manager.CustomMessagingManager.SendNamedMessage(AckMsg, NetworkManager.ServerClientId, writer, NetworkDelivery.ReliableFragmentedSequenced);
         }
         catch (System.Exception e)
         {

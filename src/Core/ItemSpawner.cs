@@ -149,7 +149,7 @@ internal static class ItemSpawner
 
     internal static void FinishPlacing(List<GrabbableObject> objects)
     {
-        var network = new List<ItemPlaceNet.Placement>();
+        var placements = new List<ItemPlaceNet.Placement>();
         var netIds = new List<NetworkObjectReference>();
         var values = new List<int>();
         var placed = new List<GrabbableObject>();
@@ -168,13 +168,13 @@ internal static class ItemSpawner
             if (PlaceHere(obj, SnapToFloor(obj.transform.position)))
             {
                 placed.Add(obj);
-                network.Add(new ItemPlaceNet.Placement(
+                placements.Add(new ItemPlaceNet.Placement(
                     obj.NetworkObject.NetworkObjectId, obj.targetFloorPosition, obj.floorYRot));
             }
         }
 
         // Everyone puts them where this says to.
-        ItemPlaceNet.Broadcast(network);
+        ItemPlaceNet.Broadcast(placements);
 
         try
         {

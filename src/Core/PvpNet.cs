@@ -89,8 +89,7 @@ namespace SimpleHQ.Core
                 if (net?.CustomMessagingManager == null || !net.IsHost || net.ConnectedClientsIds.Count <= 1) return;
                 // Four bytes is enough room for the single bool written below.
                 using var w = new FastBufferWriter(4, Allocator.Temp);
-                bool on = Active;
-                w.WriteValueSafe(on);
+                w.WriteValueSafe(Active);
                 net.CustomMessagingManager.SendNamedMessageToAll(StateMsg, w, NetworkDelivery.Reliable);
             }
             catch (Exception e) { Plugin.Logger.LogError($"[PvpNet.Broadcast] {e}"); }

@@ -280,9 +280,8 @@ namespace SimpleHQ.Features
             if (go != null)
             {
                 HashSet<int> own = _builtIn.TryGetValue(i, out HashSet<int> b) ? b : new HashSet<int>();
-                // Any grabbable under the decoration that wasn't there at spawn counts as scrap on
-                // it, including ones in inactive children, since the spawn snapshot included
-                // those.
+                // Any grabbable in the decoration's active children that wasn't there at spawn
+                // counts as scrap on it.
                 if (go.GetComponentsInChildren<GrabbableObject>().Any(x => x != null && !own.Contains(x.GetInstanceID())))
                     return u.unlockableName + " (scrap on it)";
                 // A controlled player whose current animation trigger sits under this decoration

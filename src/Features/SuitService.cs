@@ -22,7 +22,7 @@ namespace SimpleHQ.Features
     {
         // Indices UnlockShipObject spawned for the current run; never owned suits.
         private static readonly List<int> _added = new List<int>();
-        // FloorMat indices that became available to buy during the current run.
+        // Indices the grant added to furniturePlacedAtQuotaStart (the luck list) during the current run.
         private static readonly List<int> _luckAdded = new List<int>();
         // Suit each player wore before the grant, used to dress them back on revert.
         private static readonly Dictionary<ulong, int> _before = new Dictionary<ulong, int>();

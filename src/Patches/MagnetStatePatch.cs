@@ -16,20 +16,20 @@ namespace SimpleHQ.Patches
         {
             try
             {
-                var sp = StartOfRound.Instance;
-                if (sp == null || !TournamentNet.ActiveHere) return;
+                var sor = StartOfRound.Instance;
+                if (sor == null || !TournamentNet.ActiveHere) return;
                 // Only a cruiser already magneted while in orbit is attached; others are left as
                 // they are.
-                if (!sp.inShipPhase || !__instance.magnetedToShip) return;
-                sp.isObjectAttachedToMagnet = true;
-                sp.attachedVehicle = __instance;
-                sp.magnetOn = true;
-                if (sp.magnetLever != null)
+                if (!sor.inShipPhase || !__instance.magnetedToShip) return;
+                sor.isObjectAttachedToMagnet = true;
+                sor.attachedVehicle = __instance;
+                sor.magnetOn = true;
+                if (sor.magnetLever != null)
                 {
-                    sp.magnetLever.initialBoolState = true;
-                    sp.magnetLever.setInitialState = true;
+                    sor.magnetLever.initialBoolState = true;
+                    sor.magnetLever.setInitialState = true;
                     // The lever is set through its initial-state path so it shows the on position.
-                    sp.magnetLever.SetInitialState();
+                    sor.magnetLever.SetInitialState();
                 }
                 Plugin.Logger.LogInfo("[Tournament] kit cruiser on the magnet; magnet switched on.");
             }
